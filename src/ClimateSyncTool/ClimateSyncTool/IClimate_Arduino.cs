@@ -1,0 +1,14 @@
+using System.IO.Ports;
+
+namespace ClimateSyncTool;
+
+public interface IClimateSyncSession : IDisposable
+{
+    bool IsOpen { get; }
+    event Action<string> LineReceived;
+    event Action<string> RawReceived;
+    event Action<string> Status;
+    void Open();
+    void Close();
+    void SendCommand(string cmd);
+}

@@ -1,0 +1,7 @@
+namespace ClimateSyncTool;
+
+public enum ParamWidth
+{
+    Single = 0,
+    Double = 1,
+}

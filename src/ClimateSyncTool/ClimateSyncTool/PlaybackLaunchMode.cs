@@ -1,0 +1,7 @@
+namespace ClimateSyncTool;
+
+public enum PlaybackLaunchMode
+{
+    Normal = 0,
+    ImportRecording = 1,
+}
