@@ -64,7 +64,7 @@ namespace ClimateSyncTool
             int decimals = 0;
             Control editor;
             TextBox? ipTextBox = null;
-            if (item.Ui == UiKind.Enum)
+            if (item.Ui == UiKind.EnumDropdown)
             {
                 ComboBox cb = new ComboBox
                 {
@@ -345,7 +345,7 @@ namespace ClimateSyncTool
                     }
 
                     Dictionary<int, int> writableSnapshot = _cachedAllParams as Dictionary<int, int>
-                        ?? new Dictionary<int, int>(_cachedAllParams);
+                        ?? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value);
                     _cachedAllParams = writableSnapshot;
 
                     writableSnapshot[row.Address] = selectedValue.Value;
@@ -376,7 +376,7 @@ namespace ClimateSyncTool
                     }
 
                     Dictionary<int, int> writableSnapshot = _cachedAllParams as Dictionary<int, int>
-                        ?? new Dictionary<int, int>(_cachedAllParams);
+                        ?? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value);
                     _cachedAllParams = writableSnapshot;
 
                     writableSnapshot[row.Address] = selectedValue.Value;
@@ -407,7 +407,7 @@ namespace ClimateSyncTool
                     }
 
                     Dictionary<int, int> writableSnapshot = _cachedAllParams as Dictionary<int, int>
-                        ?? new Dictionary<int, int>(_cachedAllParams);
+                        ?? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value);
                     _cachedAllParams = writableSnapshot;
 
                     writableSnapshot[row.Address] = selectedValue.Value;
@@ -529,7 +529,7 @@ namespace ClimateSyncTool
                 string numberText = match.Groups[1].Value;
                 if (!decimal.TryParse(numberText, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal celsius))
                 {
-                    return match.Value.Replace("°C", "°F", StringComparison.Ordinal);
+                    return match.Value.Replace("°C", "°F");
                 }
 
                 int placesFromNumberText = GetDecimalPlaces(numberText);
@@ -540,7 +540,7 @@ namespace ClimateSyncTool
                 return fahrenheit.ToString(format, CultureInfo.InvariantCulture) + " °F";
             });
 
-            return converted.Replace("°C", "°F", StringComparison.Ordinal);
+            return converted.Replace("°C", "°F");
         }
 
         private static int GetDecimalPlaces(string numberText)
@@ -765,7 +765,8 @@ namespace ClimateSyncTool
                 maxWidth = Math.Max(maxWidth, MeasureComboBoxTextWidth(comboBox, text ?? string.Empty));
             }
 
-            string selectedText = comboBox.GetItemText(comboBox.SelectedItem) ?? string.Empty;
+            // Mono's GetItemText throws on null (no selection yet) where .NET returns "".
+            string selectedText = comboBox.SelectedItem is null ? string.Empty : comboBox.GetItemText(comboBox.SelectedItem) ?? string.Empty;
             int selectedWidth = Math.Max(MeasureComboBoxTextWidth(comboBox, selectedText), comboBox.MinimumSize.Width);
             if (selectedWidth > 0)
             {

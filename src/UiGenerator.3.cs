@@ -1,4 +1,3 @@
-using ClimateSyncTool.Controls;
 using System.Buffers.Binary;
 using System.Globalization;
 
@@ -56,7 +55,7 @@ public sealed partial class UiGenerator
                 var raw = raws.Count > 0 ? raws[0] : 0;
                 var ui = Item.RawToUi is null ? raw : Item.RawToUi(raw);
 
-                if (Item.Ui == UiKind.EnumCombo && Editor is ComboBox combo)
+                if (Item.Ui == UiKind.EnumDropdown && Editor is ComboBox combo)
                 {
                     // If we have a data source, rely on binding/SelectedValue
                     if (combo.DataSource is not null)
@@ -104,7 +103,7 @@ public sealed partial class UiGenerator
     private static readonly EnumOption AcHeatOption = new(0, "AC HEAT");
     private static string BuildCommandInfo(SettingItem item, int address)
     {
-        var widthText = (item.Width == ParamWidth.Word) ? "RS/WS" : "RD/WD";
+        var widthText = (item.Width == ParamWidth.Single) ? "RS/WS" : "RD/WD";
         var paramText = item.IsZoneParam
             ? $"x{item.ParamId:D2}"
             : item.ParamId.ToString(CultureInfo.InvariantCulture);

@@ -474,7 +474,7 @@ public sealed partial class UiGenerator
 
         // Zone status format is whitespace-separated, typically:
         // Status Relay Mode Fan Setpoint UnknownTemp Temp1 [°C*/°C*] [Temp2] [Temp3] ErrorCode
-        var tokens = remainder.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tokens = remainder.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (tokens.Length < 3)
         {
             return false;
@@ -869,7 +869,7 @@ public sealed partial class UiGenerator
     {
         foreach (var token in tokens)
         {
-            if (token.Contains('C', StringComparison.OrdinalIgnoreCase))
+            if (token.IndexOf("C", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 continue;
             }
@@ -903,5 +903,11 @@ public sealed partial class UiGenerator
         }
 
         return digits.PadLeft(4, '0');
+    }
+
+    private enum TempSensor
+    {
+        Rc,
+        Ac
     }
 }

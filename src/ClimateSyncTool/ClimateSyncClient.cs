@@ -56,7 +56,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
     /// Send a command and collect the next N non-empty lines.
     /// Finishes early if timeout elapses.
     /// </summary>
-    public async Task<IReadOnlyList<string>> RequestLinesAsync(string command, int expectedLines, TimeSpan timeout, CancellationToken ct = default)
+    public async Task<IReadOnlyList<string>> RequestLinesAsync(string command, int maxLines, TimeSpan timeout, CancellationToken ct = default)
     {
         await _ioGate.WaitAsync(ct);
         Action<string>? handler = null;
@@ -78,7 +78,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
                     return;
 
                 lines.Add(trimmed);
-                if (lines.Count >= expectedLines)
+                if (lines.Count >= maxLines)
                 {
                     tcs.TrySetResult(lines);
                 }
@@ -210,7 +210,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
 
     private async Task WaitForBulkResponseAsync(string cmd, IDictionary<int, int> data, CancellationToken ct)
     {
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         var trimmedCmd = cmd.Trim();
 
         void Handler(string line)
@@ -231,7 +231,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
             // OK ends the listing
             if (IsOkLine(trimmed))
             {
-                tcs.TrySetResult();
+                tcs.TrySetResult(true);
                 return;
             }
 

@@ -25,6 +25,27 @@ public sealed class DemoZone
     public bool HasAlert { get; set; }
 }
 
+public sealed class DemoDevice
+{
+    public string Id { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string Model { get; set; } = string.Empty;
+    public string FirmwareVersion { get; set; } = string.Empty;
+    public bool Online { get; set; }
+    public DateTimeOffset LastSeen { get; set; }
+    public string SignalQuality { get; set; } = string.Empty;
+    public string Health { get; set; } = string.Empty;
+    public List<string> Alerts { get; set; } = new();
+    public string MacAddress { get; set; } = string.Empty;
+}
+
+public sealed class DemoLogEntry
+{
+    public DateTimeOffset Timestamp { get; set; }
+    public string Level { get; set; } = string.Empty;
+    public string Message { get; set; } = string.Empty;
+}
+
 public sealed class DemoSystemControls
 {
     public string SystemMode { get; set; } = "Auto";

@@ -33,7 +33,14 @@ internal sealed class GlobalMouseWheelMessageFilter : IMessageFilter
         var scrollableParent = FindScrollableParent(wheelValueControl);
         if (scrollableParent is not null && scrollableParent.IsHandleCreated)
         {
-            _ = SendMessage(scrollableParent.Handle, WM_MOUSEWHEEL, m.WParam, m.LParam);
+            try
+            {
+                _ = SendMessage(scrollableParent.Handle, WM_MOUSEWHEEL, m.WParam, m.LParam);
+            }
+            catch (DllNotFoundException)
+            {
+                return false; // no user32 (Mono): the wheel takes its plain path
+            }
         }
 
         return true;

@@ -217,6 +217,7 @@ partial class MainForm
         // 
         // btnDemo
         // 
+        btnDemo.AutoSize = true;
         btnDemo.Location = new Point(590, 170);
         btnDemo.Name = "btnDemo";
         btnDemo.Size = new Size(120, 48);
@@ -581,6 +582,7 @@ partial class MainForm
         AcceptButton = btnSend;
         AutoScaleDimensions = new SizeF(13F, 32F);
         AutoScaleMode = AutoScaleMode.Font;
+        Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point);
         ClientSize = new Size(1300, 983);
         Controls.Add(tabs);
         Controls.Add(panelConnection);

@@ -175,7 +175,7 @@ public partial class MainForm : Form
     public MainForm()
     {
         InitializeComponent();
-        Icon = new Icon(Path.Combine(Application.StartupPath, "ClimateSync_Config_Tool_Final.ico"));
+        Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClimateSync_Config_Tool_Final.ico"));
         txtLog.Font = new Font(FontFamily.GenericMonospace, txtLog.Font.Size);
         ConfigureTabsAppearance();
         _client = null;
@@ -211,7 +211,8 @@ public partial class MainForm : Form
             return;
         }
 
-        var scaleFactor = DeviceDpi / 96f;
+        using var graphics = CreateGraphics(); // Mono's Windows Forms has no DeviceDpi
+        var scaleFactor = graphics.DpiX / 96f;
         var displayInfo = GetDisplayInfo(screen, scaleFactor);
 
         var defaultSize = GetDefaultWindowSize(displayInfo);
@@ -543,12 +544,12 @@ public partial class MainForm : Form
 
     private static async Task WaitForBootAsync(IClimateSyncSession session, CancellationToken ct)
     {
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         Action<string> handler = line =>
         {
             if (line.Trim().Equals("Done", StringComparison.OrdinalIgnoreCase))
             {
-                tcs.TrySetResult();
+                tcs.TrySetResult(true);
             }
         };
 
@@ -668,9 +669,16 @@ public partial class MainForm : Form
             fMask = SifAll
         };
 
-        if (!GetScrollInfo(txtLog.Handle, SbVert, ref info))
+        try
         {
-            return true;
+            if (!GetScrollInfo(txtLog.Handle, SbVert, ref info))
+            {
+                return true;
+            }
+        }
+        catch (DllNotFoundException)
+        {
+            return true; // no user32 (Mono): keep to the plain scroll-to-bottom path
         }
 
         var maxScrollPos = info.nMax - (int)info.nPage + 1;
@@ -703,7 +711,7 @@ public partial class MainForm : Form
             return;
         }
 
-        SendMessage(textBox.Handle, EmLineScroll, IntPtr.Zero, delta);
+        SendMessage(textBox.Handle, EmLineScroll, IntPtr.Zero, (IntPtr)delta);
     }
 
     private void ScrollTerminalLogToBottom()
@@ -744,6 +752,31 @@ public partial class MainForm : Form
         cmbPorts.SelectedIndex = 0;
         cmbPorts.Enabled = true;
         btnConnect.Enabled = true;
+    }
+
+    // Port name -> Plug and Play name (e.g. "COM3" -> "USB-SERIAL CH340 (COM3)"), read from WMI.
+    private static Dictionary<string, string> GetPortFriendlyNames()
+    {
+        var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'");
+            foreach (var device in searcher.Get())
+            {
+                var name = device["Name"]?.ToString() ?? string.Empty;
+                var match = Regex.Match(name, @"\((COM\d+)\)\s*$", RegexOptions.IgnoreCase);
+                if (match.Success)
+                {
+                    names[match.Groups[1].Value] = name;
+                }
+            }
+        }
+        catch (Exception ex) when (ex is NotImplementedException or ManagementException)
+        {
+            // No WMI here (Mono): no port can be recognised as a ClimateSync port.
+        }
+
+        return names;
     }
 
     private async void btnScanNetwork_Click(object sender, EventArgs e)
@@ -955,7 +988,7 @@ public partial class MainForm : Form
 
         try
         {
-            await client.ConnectAsync(ipAddress, NetworkPort, connectCts.Token);
+            await client.ConnectAsync(ipAddress, NetworkPort).WaitAsync(connectCts.Token);
         }
         catch
         {
@@ -967,7 +1000,7 @@ public partial class MainForm : Form
             return null;
         }
 
-        await using var stream = client.GetStream();
+        using var stream = client.GetStream();
         stream.ReadTimeout = 1000;
         stream.WriteTimeout = 1000;
 
@@ -992,7 +1025,7 @@ public partial class MainForm : Form
         handshakeCts.CancelAfter(TimeSpan.FromSeconds(2));
 
         var command = Encoding.ASCII.GetBytes($"{HandshakeCommand}\r");
-        await stream.WriteAsync(command.AsMemory(0, command.Length), handshakeCts.Token);
+        await stream.WriteAsync(command, 0, command.Length, handshakeCts.Token);
         await stream.FlushAsync(handshakeCts.Token);
 
         var buffer = new byte[512];
@@ -1006,7 +1039,7 @@ public partial class MainForm : Form
             int read;
             try
             {
-                read = await stream.ReadAsync(buffer.AsMemory(0, buffer.Length), handshakeCts.Token);
+                read = await stream.ReadAsync(buffer, 0, buffer.Length).WaitAsync(handshakeCts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -2086,7 +2119,7 @@ public partial class MainForm : Form
 
         if (InvokeRequired)
         {
-            var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             try
             {
                 BeginInvoke(new Action(() =>
@@ -2098,7 +2131,7 @@ public partial class MainForm : Form
                             action();
                         }
 
-                        tcs.TrySetResult();
+                        tcs.TrySetResult(true);
                     }
                     catch (Exception ex)
                     {
@@ -2108,7 +2141,7 @@ public partial class MainForm : Form
             }
             catch (InvalidOperationException)
             {
-                tcs.TrySetResult();
+                tcs.TrySetResult(true);
             }
 
             return tcs.Task;
@@ -3074,10 +3107,10 @@ public partial class MainForm : Form
         {
             if (_demoClient is not null)
             {
-                var value = trimmed.StartsWith("RD", StringComparison.OrdinalIgnoreCase)
+                var readValue = trimmed.StartsWith("RD", StringComparison.OrdinalIgnoreCase)
                     ? await _demoClient.ReadDoubleAsync(readAddress)
                     : await _demoClient.ReadSingleAsync(readAddress);
-                LogToTerminal($"{trimmed.ToUpperInvariant()} = {value}");
+                LogToTerminal($"{trimmed.ToUpperInvariant()} = {readValue}");
             }
             return;
         }
@@ -3143,7 +3176,7 @@ public partial class MainForm : Form
             command.StartsWith("WD", StringComparison.OrdinalIgnoreCase))
         {
             var value2 = command[2..];
-            var parts = value2.Split(',', StringSplitOptions.RemoveEmptyEntries);
+            var parts = value2.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2)
             {
                 return false;
@@ -3195,7 +3228,7 @@ public partial class MainForm : Form
     {
         zoneId = 0;
         value = 0;
-        var parts = command[prefix.Length..].Trim().Split(',', StringSplitOptions.RemoveEmptyEntries);
+        var parts = command[prefix.Length..].Trim().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length != 2)
         {
             return false;

@@ -81,6 +81,7 @@ partial class PlaybackForm
         // Form
         this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 15F);
         this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+        this.Font = new System.Drawing.Font("Segoe UI", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point);
         this.Text = "Playback / History";
         this.Width = 980;
         this.Height = 700;

@@ -189,7 +189,7 @@ public partial class PlaybackForm : Form
         if (_records.Count == 0)
             return;
 
-        var newIndex = Math.Clamp(_currentIndex + delta, 0, _records.Count - 1);
+        var newIndex = Math.Max(0, Math.Min(_currentIndex + delta, _records.Count - 1));
         ApplyRecordAt(newIndex);
         trkTimeline.Value = newIndex;
     }

@@ -266,11 +266,11 @@ public sealed partial class UiGenerator
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                var csValues = await c.ReadClimateSyncAsync(cts.Token);
+                var csValues = await c.ReadAllAsync(cts.Token);
                 if (csValues != null)
                 {
                     var merged = _cachedAllParams != null
-                        ? new Dictionary<int, int>(_cachedAllParams)
+                        ? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value)
                         : new Dictionary<int, int>();
                     foreach (var kv in csValues)
                         merged[kv.Key] = kv.Value;
@@ -399,7 +399,7 @@ public sealed partial class UiGenerator
             return false;
         }
 
-        var parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var parts = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length < 2)
         {
             return false;
@@ -475,7 +475,7 @@ public sealed partial class UiGenerator
 
             if (bulkValues != null && bulkValues.Count > 0)
             {
-                _cachedAllParams = new Dictionary<int, int>(bulkValues);
+                _cachedAllParams = bulkValues.ToDictionary(pair => pair.Key, pair => pair.Value);
                 foreach (var rows in _bindingsByTab.Values)
                 {
                     foreach (var rb in rows)
@@ -488,13 +488,7 @@ public sealed partial class UiGenerator
                     }
                 }
 
-                ApplyHeatingTypeLocks(bulkValues);
-                ApplyAutoModeLocks(bulkValues);
-                ApplyFloorLimitLocks(bulkValues);
-                ApplyZoneTempFollowSensorLocks(bulkValues);
-                ApplyModbusLineLocks(bulkValues);
-                ApplyHeatCommandTargetLock(bulkValues);
-                ApplyNetworkSettingsLock(bulkValues);
+                ApplyLockedStateFromValues(bulkValues);
                 UpdateControlTabModeTargets();
             }
 
@@ -530,13 +524,85 @@ public sealed partial class UiGenerator
         return values.Count > 0;
     }
 
-    private static async Task<IReadOnlyList<int>> ReadRawValuesAsync(IClimateSyncClient client, RowBinding rb)
+    private static Dictionary<int, int> BuildZoneRawValueMap(int zone, IReadOnlyDictionary<int, int> values)
+    {
+        return values
+            .Where(pair => pair.Key >= zone * 100 && pair.Key <= zone * 100 + 99)
+            .ToDictionary(pair => pair.Key, pair => pair.Value);
+    }
+
+    private void MergeCachedParams(IReadOnlyDictionary<int, int> values)
+    {
+        var cached = _cachedAllParams as Dictionary<int, int>
+            ?? _cachedAllParams?.ToDictionary(pair => pair.Key, pair => pair.Value)
+            ?? new Dictionary<int, int>();
+        foreach (var pair in values)
+        {
+            cached[pair.Key] = pair.Value;
+        }
+
+        _cachedAllParams = cached;
+    }
+
+    private void UpdateZoneControlState(ZoneControlState state, IReadOnlyDictionary<int, int> zoneValues)
+    {
+        MergeCachedParams(zoneValues);
+        state.RoomTempFollowZone = GetFollowedZone(state.Zone, ZoneTempFollowSensorParamId);
+        state.FloorTempFollowZone = GetFollowedZone(state.Zone, ZoneFloorLimitFollowSensorParamId);
+        ApplyZoneModeLocks(state);
+        UpdateModeTargetLabel(state);
+    }
+
+    private void ApplyLockedStateFromValues(IReadOnlyDictionary<int, int> values)
+    {
+        MergeCachedParams(values);
+        ApplyHeatingTypeLocks(values);
+        ApplyAutoModeLocks(values);
+        ApplyFloorLimitLocks(values);
+        ApplyZoneTempFollowSensorLocks(values);
+        ApplyModbusLineLocks(values);
+        ApplyHeatCommandTargetLock(values);
+        ApplyNetworkSettingsLock(values);
+    }
+
+    // Per-parameter fallback of the Control tab timer for one zone, when the bulk read fails.
+    private async Task RefreshControlZoneAsync(IClimateSyncClient client, ZoneControlState state, int timeoutMs)
+    {
+        try
+        {
+            var zoneValues = new Dictionary<int, int>();
+            foreach (var rb in _bindingsByTab.Values.SelectMany(x => x).Where(rb => rb.Zone == state.Zone))
+            {
+                try
+                {
+                    var raws = await ReadRawValuesAsync(client, rb, timeoutMs);
+                    rb.SetFromRawValues(raws);
+                    rb.SetStatus("OK");
+                    for (var i = 0; i < raws.Count; i++)
+                    {
+                        zoneValues[rb.Addresses[i]] = raws[i];
+                    }
+                }
+                catch { rb.SetStatus("ERR"); }
+            }
+
+            UpdateZoneControlState(state, zoneValues);
+            state.LimitSetCelsius = GetLimitSetCelsius(state.Zone, _cachedAllParams);
+            UpdateTemperatureLabels(state, _useFahrenheit);
+        }
+        catch (Exception ex)
+        {
+            _log($"Zone {state.Zone} refresh failed. {ex.Message}");
+        }
+    }
+
+    private static async Task<IReadOnlyList<int>> ReadRawValuesAsync(IClimateSyncClient client, RowBinding rb, int timeoutMs = 6000)
     {
         var values = new List<int>();
         foreach (var address in rb.Addresses)
         {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            var raw = rb.Width == WordWidth.Word
+            using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeoutMs));
+            var raw = rb.Width == ParamWidth.Single
                 ? await client.ReadSingleAsync(address, cts.Token)
                 : await client.ReadDoubleAsync(address, cts.Token);
             values.Add(raw);

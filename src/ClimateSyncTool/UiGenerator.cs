@@ -174,6 +174,7 @@ public sealed partial class UiGenerator
     public void SetNames(
         string? climateSyncName,
         IReadOnlyDictionary<int, string>? zoneNames,
+        bool applyToUi = true,
         bool namesConfirmed = false)
     {
         _nameValuesConfirmed = namesConfirmed;
@@ -194,6 +195,11 @@ public sealed partial class UiGenerator
                     _zoneNames[zone] = PlaceholderName;
                 }
             }
+        }
+
+        if (!applyToUi)
+        {
+            return;
         }
 
         RefreshNameControlsFromState();
@@ -775,7 +781,7 @@ public sealed partial class UiGenerator
         {
             using var readCts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
             var values = await client.ReadAllAsync(readCts.Token);
-            _cachedAllParams = new Dictionary<int, int>(values);
+            _cachedAllParams = values.ToDictionary(pair => pair.Key, pair => pair.Value);
             return GetActiveZonesFromValues(values);
         }
         catch (Exception ex)

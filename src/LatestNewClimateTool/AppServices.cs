@@ -4,8 +4,6 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
-using ArduinoUploader;
-using ArduinoUploader.Hardware;
 
 namespace ClimateSyncTool;
 /// <summary>
@@ -169,17 +167,17 @@ public sealed class DemoClimateSyncClient : IClimateSyncClient
         }
         return 0;
     }
-    public async Task<IReadOnlyList<string>> RequestLinesAsync(string command, int expectedLines, TimeSpan timeout, CancellationToken ct = default)
+    public async Task<IReadOnlyList<string>> RequestLinesAsync(string command, int maxLines, TimeSpan timeout, CancellationToken ct = default)
     {
         await SimulateLatencyAsync(ct);
         if (command.Trim().Equals("ls", StringComparison.OrdinalIgnoreCase))
         {
             var lines = _data.BuildZoneStatusLines().ToList();
-            while (lines.Count < expectedLines)
+            while (lines.Count < maxLines)
             {
                 lines.Add(string.Empty);
             }
-            return lines.Take(expectedLines).ToList();
+            return lines.Take(maxLines).ToList();
         }
         return Array.Empty<string>();
     }
@@ -218,7 +216,7 @@ public sealed class DemoClimateSyncClient : IClimateSyncClient
         zoneId = 0;
         value = 0;
         var payload = command[prefix.Length..].Trim();
-        var pieces = payload.Split(',', StringSplitOptions.RemoveEmptyEntries);
+        var pieces = payload.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         if (pieces.Length != 2)
         {
             return false;
@@ -232,8 +230,8 @@ public sealed class DemoClimateSyncClient : IClimateSyncClient
         {
             if (entry.Value == value)
             {
-                return entry.Key.Replace(" (Radiant)", string.Empty, StringComparison.OrdinalIgnoreCase)
-                    .Replace(" (Combined)", string.Empty, StringComparison.OrdinalIgnoreCase);
+                return entry.Key.Replace(" (Radiant)", string.Empty)
+                    .Replace(" (Combined)", string.Empty);
             }
         }
         return "Auto";

@@ -15,7 +15,7 @@ public interface IClimateSyncClient
 
     Task<IReadOnlyList<string>> RequestLinesAsync(
         string command,
-        int expectedLines,
+        int maxLines,
         TimeSpan timeout,
         CancellationToken ct = default);
 }

@@ -109,7 +109,7 @@ namespace ClimateSyncTool
             {
                 while (!ct.IsCancellationRequested)
                 {
-                    int n = await _stream.ReadAsync(buffer.AsMemory(0, buffer.Length), ct);
+                    int n = await _stream.ReadAsync(buffer, 0, buffer.Length).WaitAsync(ct);
                     if (n <= 0) break; // remote closed
 
                     string data = Encoding.ASCII.GetString(buffer, 0, n);

@@ -121,7 +121,7 @@ namespace ClimateSyncTool
                         continue;
                     }
 
-                    var parts = trimmedKey.Split('_', StringSplitOptions.RemoveEmptyEntries);
+                    var parts = trimmedKey.Split(new[] { '_' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length >= 2 && parts[0].StartsWith("Zone", StringComparison.OrdinalIgnoreCase))
                     {
                         synthesized[parts[0] + "." + string.Join("_", parts.Skip(1))] = value;
@@ -356,6 +356,16 @@ namespace ClimateSyncTool
             public required Label RcTemp { get; init; }
             public required Label AcTemp { get; init; }
             public required Label ErrorCode { get; init; }
+        }
+    }
+
+    // KeyValuePair<TKey, TValue>.Deconstruct, which .NET Core 2.0+ has and net48 lacks.
+    internal static class KeyValuePairExtensions
+    {
+        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
         }
     }
 }

@@ -20,7 +20,7 @@ public sealed class CsvSettingsSerializer
         var entries = BuildCatalogEntries();
         var values = await ReadAllValuesAsync(client, entries, log);
 
-        await using var writer = new StreamWriter(path, false, Encoding.UTF8);
+        using var writer = new StreamWriter(path, false, Encoding.UTF8);
         await writer.WriteLineAsync(CsvHeader);
         await WriteDeviceInfoRowsAsync(writer, deviceInfo);
 
@@ -85,7 +85,7 @@ public sealed class CsvSettingsSerializer
         }
 
         var entriesByKey = BuildCatalogEntries().ToDictionary(entry => (entry.Item.Key, entry.Zone), entry => entry);
-        var lines = await File.ReadAllLinesAsync(path);
+        var lines = File.ReadAllLines(path);
         if (lines.Length == 0)
         {
             throw new InvalidOperationException("CSV file is empty.");
@@ -610,7 +610,7 @@ public sealed class CsvSettingsSerializer
 
     private static string FormatUiValue(SettingItem item, int raw)
     {
-        if (item.Ui == UiKind.ComboBox && item.Options != null)
+        if (item.Ui == UiKind.EnumDropdown && item.Options != null)
         {
             var option = item.Options.FirstOrDefault(opt => opt.Value == raw);
             if (option != null)
@@ -631,7 +631,7 @@ public sealed class CsvSettingsSerializer
             return null;
         }
 
-        if (item.Ui == UiKind.ComboBox && item.Options != null)
+        if (item.Ui == UiKind.EnumDropdown && item.Options != null)
         {
             var option = item.Options.FirstOrDefault(opt => string.Equals(NormalizeComparableText(opt.Label), normalizedText, StringComparison.OrdinalIgnoreCase));
             if (option != null)
@@ -664,7 +664,7 @@ public sealed class CsvSettingsSerializer
 
     private static string FormatNormalizedValue(SettingItem item, int raw)
     {
-        if (item.Ui == UiKind.ComboBox && item.Options != null)
+        if (item.Ui == UiKind.EnumDropdown && item.Options != null)
         {
             var option = item.Options.FirstOrDefault(opt => opt.Value == raw);
             var label = option != null ? NormalizeComparableText(option.Label) : "(unknown)";
