@@ -37,7 +37,7 @@ internal sealed class GlobalMouseWheelMessageFilter : IMessageFilter
             {
                 _ = SendMessage(scrollableParent.Handle, WM_MOUSEWHEEL, m.WParam, m.LParam);
             }
-            catch (DllNotFoundException)
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
             {
                 return false; // no user32 (Mono): the wheel takes its plain path
             }

@@ -378,6 +378,40 @@ public partial class MainForm : Form
         tabs.Appearance = TabAppearance.FlatButtons;
         tabs.HotTrack = true;
         tabs.Padding = new Point(12, 6);
+
+        // Mono's TabControl shows the wrong page when pages are inserted or removed around the
+        // selected index (the tabs are rebuilt on connect); reselecting corrects it.
+        if (Type.GetType("Mono.Runtime") is not null)
+        {
+            ControlEventHandler showSelectedPage = (_, e) =>
+            {
+                if (e.Control is TabPage && tabs.IsHandleCreated)
+                {
+                    tabs.BeginInvoke(new Action(ShowOnlySelectedTabPage));
+                }
+            };
+            tabs.ControlAdded += showSelectedPage;
+            tabs.ControlRemoved += showSelectedPage;
+        }
+    }
+
+    private void ShowOnlySelectedTabPage()
+    {
+        var selected = tabs.SelectedIndex;
+        for (var i = 0; i < tabs.TabCount; i++)
+        {
+            if (i != selected && tabs.TabPages[i].Visible)
+            {
+                tabs.SelectedIndex = i;
+                tabs.SelectedIndex = selected;
+            }
+        }
+
+        if (selected >= 0 && !tabs.TabPages[selected].Visible)
+        {
+            tabs.SelectedIndex = -1;
+            tabs.SelectedIndex = selected;
+        }
     }
 
     private static TabPage BuildPlaceholderTab(string title)
@@ -676,7 +710,7 @@ public partial class MainForm : Form
                 return true;
             }
         }
-        catch (DllNotFoundException)
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
             return true; // no user32 (Mono): keep to the plain scroll-to-bottom path
         }

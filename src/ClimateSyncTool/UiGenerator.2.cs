@@ -222,6 +222,7 @@ public sealed partial class UiGenerator
                         await RefreshControlZoneAsync(client, zoneState, readTimeoutMs);
                     }
                 }
+                await RefreshZoneStatusAsync(zoneStates, _useFahrenheit);
                 refreshStatus.Text = $"Last refresh: {DateTime.Now:HH:mm:ss}";
             }
             catch { }
@@ -291,6 +292,7 @@ public sealed partial class UiGenerator
 
         _controlZoneStates = zoneStates; // Store reference for save/restore operations.
         RefreshNameControlsFromState();
+        _ = RefreshZoneStatusAsync(zoneStates, _useFahrenheit);
         return tab;
     }
 

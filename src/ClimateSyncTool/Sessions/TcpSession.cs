@@ -63,11 +63,12 @@ namespace ClimateSyncTool
         {
             if (!_isOpen) return;
 
+            // Not open before the read loop ends, so that its finally does not report a lost connection too.
+            _isOpen = false;
             try { _readCts?.Cancel(); } catch { }
             try { _stream?.Close(); } catch { }
             try { _client.Close(); } catch { }
 
-            _isOpen = false;
             Status?.Invoke("Disconnected.");
         }
 
