@@ -71,7 +71,10 @@ namespace ClimateSyncTool
                     DropDownStyle = ComboBoxStyle.DropDownList,
                     MinimumSize = new Size(140, 0),
                     Anchor = AnchorStyles.Left,
-                    FormattingEnabled = true
+                    FormattingEnabled = true,
+                    // Binds the DataSource below at once, before the change handler is attached;
+                    // Mono binds nothing without a binding context.
+                    BindingContext = new BindingContext()
                 };
 
                 if (item.Options != null)

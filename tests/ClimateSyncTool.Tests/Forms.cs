@@ -24,10 +24,13 @@ internal static class Forms
     public static void Click(Control control) =>
         typeof(Control).GetMethod("OnClick", Members)!.Invoke(control, new object[] { EventArgs.Empty });
 
-    public static async Task Until(Func<bool> condition, string what, int seconds = 30)
+    public static Task Until(Func<bool> condition, string what, int seconds = 30) =>
+        Until(() => Task.FromResult(condition()), what, seconds);
+
+    public static async Task Until(Func<Task<bool>> condition, string what, int seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out waiting for " + what);
             await Task.Delay(100);
