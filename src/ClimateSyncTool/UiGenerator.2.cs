@@ -354,20 +354,20 @@ public sealed partial class UiGenerator
             }
 
             var prefix = $"Zone{zone}.";
-            snapshot[prefix + "Power"] = (table.GetControlFromPosition(2, row) as Button)?.Text;
-            snapshot[prefix + "Relay"] = (table.GetControlFromPosition(3, row) as Label)?.Text;
-            snapshot[prefix + "Mode"] = (table.GetControlFromPosition(4, row) as Button)?.Text;
-            snapshot[prefix + "ModeTarget"] = (table.GetControlFromPosition(5, row) as TextBox)?.Text;
-            snapshot[prefix + "Fan"] = (table.GetControlFromPosition(6, row) as Button)?.Text;
-            snapshot[prefix + "Setpoint"] = (table.GetControlFromPosition(7, row) as ComboBox)?.Text;
-            snapshot[prefix + "RoomTemp"] = (table.GetControlFromPosition(8, row) as Label)?.Text;
-            snapshot[prefix + "FloorTemp"] = (table.GetControlFromPosition(9, row) as Label)?.Text;
-            snapshot[prefix + "LimitSet"] = (table.GetControlFromPosition(10, row) as Label)?.Text;
-            var limitReachedLabel = table.GetControlFromPosition(11, row) as Label;
+            snapshot[prefix + "Power"] = (table.GetControlFromPosition(3, row) as Button)?.Text;
+            snapshot[prefix + "Relay"] = (table.GetControlFromPosition(4, row) as Label)?.Text;
+            snapshot[prefix + "Mode"] = (table.GetControlFromPosition(5, row) as Button)?.Text;
+            snapshot[prefix + "ModeTarget"] = (table.GetControlFromPosition(6, row) as TextBox)?.Text;
+            snapshot[prefix + "Fan"] = (table.GetControlFromPosition(7, row) as Button)?.Text;
+            snapshot[prefix + "Setpoint"] = (table.GetControlFromPosition(8, row) as ComboBox)?.Text;
+            snapshot[prefix + "RoomTemp"] = (table.GetControlFromPosition(9, row) as Label)?.Text;
+            snapshot[prefix + "FloorTemp"] = (table.GetControlFromPosition(10, row) as Label)?.Text;
+            snapshot[prefix + "LimitSet"] = (table.GetControlFromPosition(11, row) as Label)?.Text;
+            var limitReachedLabel = table.GetControlFromPosition(12, row) as Label;
             snapshot[prefix + "LimitReached"] = limitReachedLabel?.Visible == true ? limitReachedLabel.Text : string.Empty;
-            snapshot[prefix + "RcTemp"] = (table.GetControlFromPosition(12, row) as Label)?.Text;
-            snapshot[prefix + "AcTemp"] = (table.GetControlFromPosition(13, row) as Label)?.Text;
-            snapshot[prefix + "ErrorCode"] = (table.GetControlFromPosition(14, row) as Label)?.Text;
+            snapshot[prefix + "RcTemp"] = (table.GetControlFromPosition(13, row) as Label)?.Text;
+            snapshot[prefix + "AcTemp"] = (table.GetControlFromPosition(14, row) as Label)?.Text;
+            snapshot[prefix + "ErrorCode"] = (table.GetControlFromPosition(15, row) as Label)?.Text;
         }
 
         snapshot["Unit"] = _useFahrenheit ? "F" : "C";
@@ -378,7 +378,7 @@ public sealed partial class UiGenerator
     {
         foreach (Control child in parent.Controls)
         {
-            if (child is TableLayoutPanel childTable && childTable.ColumnCount == 15)
+            if (child is TableLayoutPanel childTable && childTable.ColumnCount == 16)
             {
                 return childTable;
             }

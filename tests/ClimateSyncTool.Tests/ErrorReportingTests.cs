@@ -1,0 +1,28 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+namespace ClimateSyncTool.Tests;
+
+public class ErrorReportingTests
+{
+    [Fact]
+    public void AnUnobservedTaskErrorReachesTheTerminalThroughReportGlobalException() => UiThread.Run(async () =>
+    {
+        using var form = NetworkJobTests.NewMainForm();
+        typeof(Program).GetMethod("RegisterGlobalExceptionHandlers", BindingFlags.Static | BindingFlags.NonPublic)!
+            .Invoke(null, new object[] { form });
+
+        DropFaultedTask();
+        var log = Forms.Find<TextBox>(form, "txtLog");
+        await Forms.Until(() =>
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            return log.Text.Contains("[TaskScheduler] unexpected error: System.InvalidOperationException: lost in a task");
+        }, "the report in the terminal");
+    });
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void DropFaultedTask() =>
+        Task.Run(() => throw new InvalidOperationException("lost in a task")).ContinueWith(_ => { }).Wait();
+}
