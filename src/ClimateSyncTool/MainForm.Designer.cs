@@ -264,6 +264,7 @@ partial class MainForm
         // 
         // btnExitDemo
         // 
+        btnExitDemo.AutoSize = true;
         btnExitDemo.Location = new Point(1030, 8);
         btnExitDemo.Name = "btnExitDemo";
         btnExitDemo.Size = new Size(120, 40);
