@@ -71,6 +71,28 @@ public class NetworkJobTests
     });
 
     [Fact]
+    public void ScanOfTheIsolatedSubnetListsTheStandInWithinSeconds() => UiThread.Run(async () =>
+    {
+        // The scan probes every host of each local subnet: only ever run it in ../shared/isolated.
+        var local = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(ni => ni.GetIPProperties().UnicastAddresses)
+            .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(u.Address))
+            .Select(u => u.Address.ToString())
+            .ToList();
+        Assert.True(local.SequenceEqual(new[] { "198.18.0.1" }), "run the tests inside ../shared/isolated, not on " + string.Join(", ", local));
+
+        using var device = new StandInDevice(10102);
+        using var form = NewMainForm();
+        var started = DateTime.UtcNow;
+        await Forms.CallAsync(form, "ScanNetworkDevicesAsync", false);
+
+        Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(10), "the scan took too long");
+        var devices = Forms.Find<ComboBox>(form, "cmbNetworkDevices");
+        Assert.Equal("M1 Bench 198.18.0.1 F0:2A:2B:00:00:01", devices.Items.Cast<object>().Single().ToString());
+        Assert.True(Forms.Find<Button>(form, "btnConnectNetwork").Enabled);
+    });
+
+    [Fact]
     public void ConnectShowsTheDeviceAndDisconnectRestoresThePlaceholders() => UiThread.Run(async () =>
     {
         using var device = new StandInDevice(10102);
