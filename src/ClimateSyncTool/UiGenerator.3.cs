@@ -64,7 +64,7 @@ public sealed partial class UiGenerator
                 Text = note,
                 AutoSize = true,
                 ForeColor = Color.DimGray,
-                Dock = DockStyle.Bottom,
+                Dock = DockStyle.Top, // docked last, below the table (see ControlAdded); Mono's GroupBox grows without end around a bottom-docked child
                 Padding = new Padding(5, 5, 5, 10),
                 Font = new Font(Control.DefaultFont, FontStyle.Regular)
             };
@@ -75,6 +75,7 @@ public sealed partial class UiGenerator
                 _toolTip.SetToolTip(noteLbl, tooltip);
             }
             gb.Controls.Add(noteLbl);
+            gb.ControlAdded += (_, e) => gb.Controls.SetChildIndex(noteLbl, 0);
 
             void UpdateNoteLabelMaxWidth()
             {

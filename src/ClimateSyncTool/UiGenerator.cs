@@ -353,7 +353,7 @@ public sealed partial class UiGenerator
         var panel = new FlowLayoutPanel
         {
             AutoSize = true,
-            Dock = DockStyle.Fill,
+            Dock = DockStyle.Top, // not Fill: Mono's GroupBox grows without end around a filling child
             FlowDirection = FlowDirection.LeftToRight,
             WrapContents = false,
             Margin = new Padding(0)
