@@ -851,8 +851,15 @@ public partial class MainForm : Form
         cmbNetworkDevices.Items.Clear();
         UpdateNetworkStatus("Network: Scanning...");
 
+        // Reports are posted to the UI thread and can arrive after the scan's own last status.
+        var scanEnded = false;
         var progress = new Progress<NetworkScanProgress>(p =>
-            UpdateNetworkStatus($"Network: Scanning... {p.Scanned}/{p.Total} (Found {p.Found})"));
+        {
+            if (!scanEnded)
+            {
+                UpdateNetworkStatus($"Network: Scanning... {p.Scanned}/{p.Total} (Found {p.Found})");
+            }
+        });
 
         try
         {
@@ -871,6 +878,7 @@ public partial class MainForm : Form
         }
         finally
         {
+            scanEnded = true;
             btnScanNetwork.Enabled = _connectionKind == ConnectionKind.None;
         }
     }

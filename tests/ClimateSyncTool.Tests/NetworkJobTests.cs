@@ -90,6 +90,8 @@ public class NetworkJobTests
         var devices = Forms.Find<ComboBox>(form, "cmbNetworkDevices");
         Assert.Equal("M1 Bench 198.18.0.1 F0:2A:2B:00:00:01", devices.Items.Cast<object>().Single().ToString());
         Assert.True(Forms.Find<Button>(form, "btnConnectNetwork").Enabled);
+        await Task.Delay(500); // progress reports still queued must not overwrite the result
+        Assert.Equal("Network: Found 1 device(s)", Forms.Find<Label>(form, "lblNetworkStatus").Text);
     });
 
     [Fact]
