@@ -41,10 +41,9 @@ namespace ArduinoUploader
             port.Close();
         }
 
-        // Reads every Intel HEX record and checks its checksum; returns the number of data bytes.
-        private static int ReadHexFile(string fileName)
+        // Reads every Intel HEX record up to the end-of-file record and checks its length and checksum.
+        private static void ReadHexFile(string fileName)
         {
-            var dataBytes = 0;
             var lineNumber = 0;
             foreach (var rawLine in File.ReadAllLines(fileName))
             {
@@ -69,9 +68,7 @@ namespace ArduinoUploader
                     throw new FormatException($"Line {lineNumber} of '{fileName}' has a wrong length or checksum.");
 
                 if (bytes[3] == 0x01)
-                    return dataBytes;
-                if (bytes[3] == 0x00)
-                    dataBytes += bytes[0];
+                    return;
             }
 
             throw new FormatException($"'{fileName}' has no end-of-file record.");

@@ -22,6 +22,11 @@ public class NetworkJobTests
         return form;
     }
 
+    // The tabs built after a connect, loaded from the stand-in (zone 1 room 18.6 °C from ls).
+    private static bool Loaded(TabControl tabs) =>
+        tabs.TabPages.Cast<TabPage>().All(page => page.Text != "Connecting")
+        && Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 1, 9) == "18.6 °C";
+
     private static async Task ConnectAsync(MainForm form)
     {
         var devices = Forms.Find<ComboBox>(form, "cmbNetworkDevices");
@@ -29,9 +34,7 @@ public class NetworkJobTests
         devices.SelectedIndex = 0;
         Forms.Call(form, "btnConnectNetwork_Click", form, EventArgs.Empty);
         var tabs = Forms.Find<TabControl>(form, "tabs");
-        await Forms.Until(() => tabs.TabPages.Cast<TabPage>().All(page => page.Text != "Connecting")
-                                && Forms.Tab(tabs, "Control").Controls.Find("chkLoggingEnabled", true).Length == 1
-                                && Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 1, 9) == "18.6 °C",
+        await Forms.Until(() => Loaded(tabs) && Forms.Tab(tabs, "Control").Controls.Find("chkLoggingEnabled", true).Length == 1,
             "the connected tabs");
     }
 
@@ -136,9 +139,7 @@ public class NetworkJobTests
         var oldControl = Forms.Tab(tabs, "Control");
         Forms.Call(form, "btnReboot_Click", form, EventArgs.Empty);
         await Forms.Until(() => oldControl.IsDisposed, "the reboot to drop the connection");
-        await Forms.Until(() => Forms.Find<Label>(form, "lblNetworkStatus").Text == "Network: Connected (127.0.0.1)"
-                                && tabs.TabPages.Cast<TabPage>().All(page => page.Text != "Connecting")
-                                && Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 1, 9) == "18.6 °C",
+        await Forms.Until(() => Forms.Find<Label>(form, "lblNetworkStatus").Text == "Network: Connected (127.0.0.1)" && Loaded(tabs),
             "the reconnect after the reboot", 40);
         Assert.Contains("Name: Bench", Forms.Find<Label>(form, "lblFirmwareInfo").Text);
         Assert.DoesNotContain(device.Log, line => line.Contains("> WS") && !line.Contains("WS112,25"));
