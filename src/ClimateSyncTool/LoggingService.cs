@@ -12,6 +12,7 @@ public sealed class LoggingService
     private readonly DataLogger _logger;
     private System.Threading.Timer? _timer;
     private bool _isRunning;
+    private int _errorBoxOpen;
     private readonly object _gate = new();
 
     public LoggingService(DataLogger logger)
@@ -62,11 +63,15 @@ public sealed class LoggingService
         }
         catch (Exception ex)
         {
+            if (Interlocked.Exchange(ref _errorBoxOpen, 1) == 1)
+                return;
+
             MessageBox.Show(
                 $"Logging error: {ex.Message}",
                 "Data Logging",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Warning);
+            Interlocked.Exchange(ref _errorBoxOpen, 0);
         }
     }
 }

@@ -133,6 +133,24 @@ public class LoggingAndPlaybackTests
     });
 
     [Fact]
+    public void ALoggingErrorThatRepeatsKeepsOneBoxOpen() => UiThread.Run(async () =>
+    {
+        static List<Form> Boxes() => Application.OpenForms.Cast<Form>().Where(form => form.Text == "Data Logging").ToList();
+        var service = new LoggingService(new DataLogger(" ", "A")) { CaptureSnapshot = () => new Dictionary<string, object>() };
+        service.Start(TimeSpan.FromMilliseconds(100));
+        await Forms.Until(() => Boxes().Count > 0, "the error box");
+        await Task.Delay(1000);
+        service.Stop();
+        var boxes = Boxes();
+        foreach (var box in Enumerable.Reverse(boxes)) // Mono closes the top box first
+        {
+            box.BeginInvoke(new Action(() => box.DialogResult = DialogResult.OK));
+            await Forms.Until(() => !Boxes().Contains(box), "the box to close");
+        }
+        Assert.Single(boxes);
+    });
+
+    [Fact]
     public void DataLoggerRefusesAMissingFolder()
     {
         var error = Assert.Throws<InvalidOperationException>(() => new DataLogger(" ", "A").Append(Record(DateTimeOffset.UtcNow, "1")));
