@@ -245,7 +245,6 @@ partial class MainForm
         btnExitDemo.Text = "Exit Demo";
         btnExitDemo.UseVisualStyleBackColor = true;
         btnExitDemo.Visible = false;
-        btnExitDemo.Click += btnExitDemo_Click;
         // 
         // lblDemoBadge
         // 
