@@ -242,20 +242,20 @@ public partial class MainForm : Form
     private Size GetDefaultWindowSize(DisplayInfo displayInfo)
     {
         var bucket = GetResolutionBucket(displayInfo.PhysicalWorkArea);
-        var minimumDesktopSize = bucket switch
+        var targetPhysicalSize = bucket switch
         {
             ResolutionBucket.Uhd => new Size(1900, 1120),
             _ => new Size(1260, 740)
         };
 
         var uncappedLogicalSize = new Size(
-            (int)Math.Round(minimumDesktopSize.Width / displayInfo.ScaleFactor),
-            (int)Math.Round(minimumDesktopSize.Height / displayInfo.ScaleFactor));
+            (int)Math.Round(targetPhysicalSize.Width / displayInfo.ScaleFactor),
+            (int)Math.Round(targetPhysicalSize.Height / displayInfo.ScaleFactor));
 
         var appliedSize = ClampToWorkArea(uncappedLogicalSize, displayInfo.LogicalWorkArea);
 
         LogToTerminal($"Window sizing: bucket={bucket}");
-        LogToTerminal($"Window sizing: targetPhysical={minimumDesktopSize.Width}x{minimumDesktopSize.Height}");
+        LogToTerminal($"Window sizing: targetPhysical={targetPhysicalSize.Width}x{targetPhysicalSize.Height}");
         LogToTerminal($"Window sizing: targetLogical={uncappedLogicalSize.Width}x{uncappedLogicalSize.Height}");
         LogToTerminal($"Window sizing: appliedLogical={appliedSize.Width}x{appliedSize.Height}");
 
@@ -305,8 +305,8 @@ public partial class MainForm : Form
 
     private void ClearTabPagesSafely()
     {
-        var tabs = this.tabs.TabPages.Cast<TabPage>().ToList();
-        foreach (var page in tabs)
+        var pages = this.tabs.TabPages.Cast<TabPage>().ToList();
+        foreach (var page in pages)
         {
             this.tabs.TabPages.Remove(page);
             if (!ReferenceEquals(page, tabFirmware) &&
@@ -762,7 +762,6 @@ public partial class MainForm : Form
         var friendlyNames = GetPortFriendlyNames();
         var ports = SerialPort.GetPortNames()
             .OrderBy(name => name)
-            .ToArray()
             .Where(port => friendlyNames.TryGetValue(port, out var friendly)
                            && friendly.Contains("ch340", StringComparison.OrdinalIgnoreCase))
             .ToArray();
@@ -2496,8 +2495,7 @@ public partial class MainForm : Form
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var id = await client.ReadSingleAsync(RotaryAddressParamId, cts.Token);
-            _swaAddress = id;
+            _swaAddress = await client.ReadSingleAsync(RotaryAddressParamId, cts.Token);
             UpdateFirmwareInfoLabel();
             UpdateLoggingStatus();
         }
@@ -2675,8 +2673,8 @@ public partial class MainForm : Form
         var mac = string.IsNullOrWhiteSpace(_macAddress) ? "—" : _macAddress;
         var version = string.IsNullOrWhiteSpace(_firmwareVersion) ? "—" : _firmwareVersion;
         var swaId = _swaAddress is int id ? $"M{id + 1}" : "—";
-        var navigationName = NormalizeDisplayName(_climateSyncName);
-        lblFirmwareInfo.Text = $"MAC: {mac}    Firmware: {version}    ID: {swaId}    Name: {navigationName}";
+        var deviceName = NormalizeDisplayName(_climateSyncName);
+        lblFirmwareInfo.Text = $"MAC: {mac}    Firmware: {version}    ID: {swaId}    Name: {deviceName}";
     }
 
     private void WireLoggingControls()
@@ -2985,7 +2983,7 @@ public partial class MainForm : Form
 
     #endregion
 
-    #region Logging Helper
+    #region Temperature Unit
 
     private void chkTempUnit_CheckedChanged(object sender, EventArgs e)
     {
@@ -3145,7 +3143,7 @@ public partial class MainForm : Form
             return;
         }
 
-        if (TryHandleDemoRead(trimmed, out var readAddress))
+        if (TryParseDemoReadCommand(trimmed, out var readAddress))
         {
             if (_demoClient is not null)
             {
@@ -3157,7 +3155,7 @@ public partial class MainForm : Form
             return;
         }
 
-        if (TryHandleDemoWrite(trimmed, out var writeAddress, out var writeValue))
+        if (TryParseDemoWriteCommand(trimmed, out var writeAddress, out var writeValue))
         {
             if (_demoClient is not null)
             {
@@ -3197,28 +3195,26 @@ public partial class MainForm : Form
         }
     }
 
-    private static bool TryHandleDemoRead(string command, out int address)
+    private static bool TryParseDemoReadCommand(string command, out int address)
     {
         address = 0;
         if (command.StartsWith("RS", StringComparison.OrdinalIgnoreCase) ||
             command.StartsWith("RD", StringComparison.OrdinalIgnoreCase))
         {
-            var value = command[2..];
-            return int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out address);
+            return int.TryParse(command[2..], NumberStyles.Integer, CultureInfo.InvariantCulture, out address);
         }
 
         return false;
     }
 
-    private static bool TryHandleDemoWrite(string command, out int address, out int value)
+    private static bool TryParseDemoWriteCommand(string command, out int address, out int value)
     {
         address = 0;
         value = 0;
         if (command.StartsWith("WS", StringComparison.OrdinalIgnoreCase) ||
             command.StartsWith("WD", StringComparison.OrdinalIgnoreCase))
         {
-            var value2 = command[2..];
-            var parts = value2.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var parts = command[2..].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 2)
             {
                 return false;
