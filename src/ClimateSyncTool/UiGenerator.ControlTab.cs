@@ -52,33 +52,32 @@ public sealed partial class UiGenerator
 
         var nameColumnWidth = TextRenderer.MeasureText(new string('0', 22), table.Font).Width;
         var idColumnWidth = TextRenderer.MeasureText(new string('0', 6), table.Font).Width;
-        var powerOtaMinimumWidth = 85;
-        var powerOtaWidth = TextRenderer.MeasureText("On/Off0", table.Font).Width + 5;
-        var powerOtaColumnWidth = Math.Max(powerOtaMinimumWidth, powerOtaWidth);
-        var selected75ByteColumnWidth = 95;
-        var variableParamColumnWidth = TextRenderer.MeasureText(new string('0', 6), table.Font).Width;
+        var buttonColumnMinimumWidth = 85;
+        var powerTextWidth = TextRenderer.MeasureText("On/Off0", table.Font).Width + 5;
+        var powerColumnWidth = Math.Max(buttonColumnMinimumWidth, powerTextWidth);
+        var modeColumnWidth = 95;
+        var relayStateColumnWidth = TextRenderer.MeasureText(new string('0', RelayStateColumnWidthCharacters), table.Font).Width;
         var modeTargetColumnWidth = TextRenderer.MeasureText(new string('0', ModeTargetColumnWidthCharacters), table.Font).Width;
-        var modeTargetExtraWidth = TextRenderer.MeasureText(new string('0', ModeButtonExtraWidth), table.Font).Width;
+        var setpointColumnWidth = TextRenderer.MeasureText(new string('0', SetpointColumnWidthCharacters), table.Font).Width;
         var standardWidePartColumnWidth = TextRenderer.MeasureText("000000000", table.Font).Width + 12;
         var narrowWidePartColumnWidth = TextRenderer.MeasureText("0000000", table.Font).Width + 12;
-        var lastColumnWidthPlaceholder = standardWidePartColumnWidth;
 
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90F));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, nameColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, idColumnWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, powerOtaColumnWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, variableParamColumnWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, selected75ByteColumnWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, powerColumnWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, relayStateColumnWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, modeColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, modeTargetColumnWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, powerOtaMinimumWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, modeTargetExtraWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, buttonColumnMinimumWidth));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, setpointColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, narrowWidePartColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
-        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, lastColumnWidthPlaceholder));
+        table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, standardWidePartColumnWidth));
 
         AddControlHeaderRow(table);
 
@@ -422,7 +421,7 @@ public sealed partial class UiGenerator
             return "---";
         }
 
-        var physicalZone = (moduleNumber.Value - 1) * ModeButtonExtraWidth + zone;
+        var physicalZone = (moduleNumber.Value - 1) * 10 + zone;
         return physicalZone.ToString("D3", CultureInfo.InvariantCulture);
     }
 

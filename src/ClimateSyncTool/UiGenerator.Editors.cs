@@ -51,9 +51,9 @@ namespace ClimateSyncTool
                 {
                     Image = SystemIcons.Information.ToBitmap(),
                     SizeMode = PictureBoxSizeMode.AutoSize,
-                    Size = new Size(ZoneApplicationTypeParamId, ZoneApplicationTypeParamId),
+                    Size = new Size(18, 18),
                     Cursor = Cursors.Hand,
-                    Margin = new Padding(4, ModeButtonExtraWidth, 0, 8)
+                    Margin = new Padding(4, 10, 0, 8)
                 };
 
                 nameContainer.Controls.Add(nameLabel);

@@ -28,7 +28,7 @@ public sealed partial class UiGenerator
 
     private GroupBox MakeGroupBox(string title, string note, string tooltip)
     {
-        var gb = new GroupBox { Text = string.Empty, AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(ModeButtonExtraWidth), Margin = new Padding(0, 0, 0, NameMaxLength), Font = new Font(Control.DefaultFont, FontStyle.Bold) };
+        var gb = new GroupBox { Text = string.Empty, AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(10), Margin = new Padding(0, 0, 0, 20), Font = new Font(Control.DefaultFont, FontStyle.Bold) };
         if (!string.IsNullOrWhiteSpace(tooltip))
         {
             _toolTip.SetToolTip(gb, tooltip);
@@ -243,7 +243,7 @@ public sealed partial class UiGenerator
         int zoneIdColumnWidth)
     {
         Font compactFont = new Font("Segoe UI Symbol", 8.75f, FontStyle.Regular);
-        int modeWidth = TextRenderer.MeasureText(new string('0', ModeButtonExtraWidth), table.Font).Width;
+        int setpointMinWidth = TextRenderer.MeasureText(new string('0', SetpointColumnWidthCharacters), table.Font).Width;
 
         Size buttonSize = new Size(ControlButtonWidth, 38);
         Size fanButtonSize = new Size(ControlButtonWidth, 38);
@@ -266,7 +266,7 @@ public sealed partial class UiGenerator
         powerButton.UseCompatibleTextRendering = true;
         powerButton.UseVisualStyleBackColor = false;
 
-        var relayIndicatorLabel = MakeRelayIndicatorLabel(TextRenderer.MeasureText(new string('0', 6), table.Font).Width);
+        var relayIndicatorLabel = MakeRelayIndicatorLabel(TextRenderer.MeasureText(new string('0', RelayStateColumnWidthCharacters), table.Font).Width);
 
         int modeTargetWidth = TextRenderer.MeasureText(new string('0', ModeTargetColumnWidthCharacters), table.Font).Width;
         var modeTargetBox = new TextBox
@@ -313,7 +313,7 @@ public sealed partial class UiGenerator
         {
             DropDownStyle = ComboBoxStyle.DropDownList,
             FormattingEnabled = true,
-            MinimumSize = new Size(modeWidth, 0),
+            MinimumSize = new Size(setpointMinWidth, 0),
             Margin = new Padding(0, 6, 0, 6),
             Padding = new Padding(1),
             Dock = DockStyle.Fill,

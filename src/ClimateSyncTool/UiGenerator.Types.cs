@@ -119,7 +119,7 @@ public sealed partial class UiGenerator
             Width = 180,
             Height = 35,
             Left = 0,
-            Top = ModbusLineTableParamStart
+            Top = 15
         };
         panel.Controls.Add(btn);
         btn.Click += async (_, _) => await onRefresh();

@@ -32,10 +32,10 @@ public sealed partial class UiGenerator
             }
 
             e.Graphics.SmoothingMode = global::System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            var x = (label.Width - ModeButtonExtraWidth) / 2;
-            var y = (label.Height - ModeButtonExtraWidth) / 2;
+            var x = (label.Width - 10) / 2;
+            var y = (label.Height - 10) / 2;
             using var brush = new global::System.Drawing.SolidBrush(color);
-            e.Graphics.FillEllipse(brush, new global::System.Drawing.Rectangle(x, y, ModeButtonExtraWidth, ModeButtonExtraWidth));
+            e.Graphics.FillEllipse(brush, new global::System.Drawing.Rectangle(x, y, 10, 10));
         };
         return label;
     }
@@ -676,7 +676,7 @@ public sealed partial class UiGenerator
     private static bool IsMissingTempToken(string token)
     {
         return token.Equals("-", StringComparison.OrdinalIgnoreCase) ||
-               token.Equals(NameStatusNeutralText, StringComparison.OrdinalIgnoreCase) ||
+               token.Equals("--", StringComparison.OrdinalIgnoreCase) ||
                token.Equals("---", StringComparison.OrdinalIgnoreCase) ||
                token.Equals("NA", StringComparison.OrdinalIgnoreCase) ||
                token.Equals("N/A", StringComparison.OrdinalIgnoreCase) ||

@@ -39,7 +39,7 @@ public sealed partial class UiGenerator
     private const int ModbusLineMasterValue = 1;
     private const int ControlButtonWidth = 80;
     private const int ControlButtonGap = 5;
-    private const int ModeButtonExtraWidth = 10;
+    private const int SetpointColumnWidthCharacters = 10;
     private const int ModeButtonWidth = 90;
     private const int ModeTargetColumnWidthCharacters = 33;
     private const int RelayStateColumnWidthCharacters = 6;
