@@ -13,20 +13,20 @@ public sealed partial class UiGenerator
             return null;
         }
 
-        var applicationTypeAddress = zone * 100 + 2;
-        if (values.TryGetValue(applicationTypeAddress, out var applicationType) && applicationType == 0)
+        var floorLimitDipAddress = zone * 100 + ZoneFloorLimitDipParamId;
+        if (values.TryGetValue(floorLimitDipAddress, out var floorLimitDip) && floorLimitDip == 0)
         {
             return null;
         }
 
         var enabledAddress = zone * 100 + ZoneLimitEnabledParamId;
-        var manualAddress = zone * 100 + 27;
+        var manualAddress = zone * 100 + ZoneLimitValueParamId;
         if (values.TryGetValue(enabledAddress, out var enabled) && enabled == 1)
         {
             return values.TryGetValue(manualAddress, out var manualValue) ? manualValue : null;
         }
 
-        return values.TryGetValue(40, out var sharedValue) ? sharedValue : null;
+        return values.TryGetValue(CommonLimitValueParamId, out var sharedValue) ? sharedValue : null;
     }
 
     private TabPage BuildControlTab(string title, IReadOnlyList<int> activeZones)
@@ -158,7 +158,7 @@ public sealed partial class UiGenerator
         AddSections(root, sections);
 
         // Start clock timer
-        var tempTimer = new System.Windows.Forms.Timer { Interval = 20000 };
+        var refreshTimer = new System.Windows.Forms.Timer { Interval = 20000 };
         var clockTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         var refreshInProgress = false;
         var autoRefreshEnabled = true;
@@ -175,13 +175,13 @@ public sealed partial class UiGenerator
         clockTimer.Start();
 
         // Wire timer tick — skip if previous round-robin is still running
-        tempTimer.Tick += async (_, _) =>
+        refreshTimer.Tick += async (_, _) =>
         {
             if (!autoRefreshEnabled || refreshInProgress) return;
             var client = _clientGetter();
             if (client == null || !client.IsConnected) return;
             refreshInProgress = true;
-            tempTimer.Stop();
+            refreshTimer.Stop();
             try
             {
                 const int readTimeoutMs = 10000;
@@ -229,29 +229,29 @@ public sealed partial class UiGenerator
             {
                 refreshInProgress = false;
                 if (autoRefreshEnabled)
-                    tempTimer.Start();
+                    refreshTimer.Start();
             }
         };
         refreshCombo.SelectedIndexChanged += (_, _) =>
         {
             if (refreshCombo.SelectedItem is RefreshIntervalOption option && !option.IsOff)
             {
-                tempTimer.Interval = option.IntervalMs;
+                refreshTimer.Interval = option.IntervalMs;
                 autoRefreshEnabled = true;
-                tempTimer.Start();
+                refreshTimer.Start();
             }
             else
             {
                 autoRefreshEnabled = false;
-                tempTimer.Stop();
+                refreshTimer.Stop();
             }
         };
 
         if (refreshCombo.SelectedItem is RefreshIntervalOption initialOption && !initialOption.IsOff)
         {
-            tempTimer.Interval = initialOption.IntervalMs;
+            refreshTimer.Interval = initialOption.IntervalMs;
             autoRefreshEnabled = true;
-            tempTimer.Start();
+            refreshTimer.Start();
         }
         else
         {
@@ -261,12 +261,12 @@ public sealed partial class UiGenerator
         // Read the ClimateSync module configuration once when the tab is built
         _ = Task.Run(async () =>
         {
-            var c = _clientGetter();
-            if (c == null || !c.IsConnected) return;
+            var client = _clientGetter();
+            if (client == null || !client.IsConnected) return;
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                var csValues = await c.ReadAllAsync(cts.Token);
+                var csValues = await client.ReadAllAsync(cts.Token);
                 if (csValues != null)
                 {
                     var merged = _cachedAllParams != null
@@ -283,8 +283,8 @@ public sealed partial class UiGenerator
         // Release timers when the tab is disposed
         tab.Disposed += (_, _) =>
         {
-            tempTimer.Stop();
-            tempTimer.Dispose();
+            refreshTimer.Stop();
+            refreshTimer.Dispose();
             clockTimer.Stop();
             clockTimer.Dispose();
         };
@@ -411,7 +411,7 @@ public sealed partial class UiGenerator
 
     private static int? GetClimateSyncModuleNumber(IReadOnlyDictionary<int, int>? values)
     {
-        return values != null && values.TryGetValue(27, out var rawValue) ? rawValue + 1 : null;
+        return values != null && values.TryGetValue(CommonRotaryAddressParamId, out var rawValue) ? rawValue + 1 : null;
     }
 
     private static string GetZoneIdText(int? moduleNumber, int zone)
@@ -626,13 +626,13 @@ public sealed partial class UiGenerator
                 continue;
             }
 
-            var applicationModeAddress = zone * 100 + 3; // Var_param[N*100+3]: off=floor control, on=room control
-            if (!values.TryGetValue(applicationModeAddress, out var applicationMode))
+            var heatingTypeDipAddress = zone * 100 + ZoneHeatingTypeDipParamId; // Var_param[N*100+3]: off=floor control, on=room control
+            if (!values.TryGetValue(heatingTypeDipAddress, out var heatingTypeDip))
             {
                 continue;
             }
 
-            var isFloorControl = applicationMode == 0;
+            var isFloorControl = heatingTypeDip == 0;
             var applicationTypeAddress = zone * 100 + ZoneApplicationTypeParamId; // Var_param[N*100+18]
             int? applicationType = values.TryGetValue(applicationTypeAddress, out var rawValue) ? rawValue : null;
             ApplyHeatingTypeLockState(rb, combo, isFloorControl, applicationType);

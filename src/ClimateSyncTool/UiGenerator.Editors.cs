@@ -89,8 +89,8 @@ namespace ClimateSyncTool
                     int charCount = item.DropdownWidthChars.Value;
                     if (charCount > 0)
                     {
-                        int padding = MeasureComboBoxTextWidth(cb, new string('0', charCount));
-                        cb.MinimumSize = new Size(padding, 0);
+                        int minWidth = MeasureComboBoxTextWidth(cb, new string('0', charCount));
+                        cb.MinimumSize = new Size(minWidth, 0);
                     }
                 }
 
@@ -101,7 +101,7 @@ namespace ClimateSyncTool
             }
             else if (item.Ui == UiKind.IpAddress)
             {
-                TextBox textBox = new TextBox
+                ipTextBox = new TextBox
                 {
                     Width = 185,
                     Anchor = AnchorStyles.Left,
@@ -110,7 +110,6 @@ namespace ClimateSyncTool
                     Font = new Font(Control.DefaultFont, FontStyle.Bold)
                 };
 
-                ipTextBox = textBox;
                 editor = ipTextBox;
             }
             else
@@ -243,9 +242,9 @@ namespace ClimateSyncTool
                             return;
                         }
 
-                        decimal rawValue = row.DisplayToUi(nudEditor.Value);
-                        int composedValue = item.UiToRaw != null ? item.UiToRaw(rawValue) : (int)rawValue;
-                        await WriteAndConfirmAsync(row, composedValue);
+                        decimal uiValue = row.DisplayToUi(nudEditor.Value);
+                        int rawValue = item.UiToRaw != null ? item.UiToRaw(uiValue) : (int)uiValue;
+                        await WriteAndConfirmAsync(row, rawValue);
                     }
                     catch (OperationCanceledException)
                     {
@@ -442,23 +441,23 @@ namespace ClimateSyncTool
                         rb.DisplayToUi = value => value;
                     }
 
-                    decimal minCelsius = rb.MinCelsius ?? nud.Minimum;
-                    decimal maxCelsius = rb.MaxCelsius ?? nud.Maximum;
-                    decimal stepCelsius = rb.StepCelsius ?? nud.Increment;
+                    decimal displayMin = rb.MinCelsius ?? nud.Minimum;
+                    decimal displayMax = rb.MaxCelsius ?? nud.Maximum;
+                    decimal displayStep = rb.StepCelsius ?? nud.Increment;
                     int dp = rb.BaseDecimalPlaces;
 
                     if (_useFahrenheit)
                     {
-                        minCelsius = rb.IsTemperatureDelta ? ToFahrenheitDelta(minCelsius) : ToFahrenheit(minCelsius);
-                        maxCelsius = rb.IsTemperatureDelta ? ToFahrenheitDelta(maxCelsius) : ToFahrenheit(maxCelsius);
-                        stepCelsius = ToFahrenheitStep(stepCelsius);
-                        dp = GetFahrenheitDecimalPlaces(stepCelsius, dp);
+                        displayMin = rb.IsTemperatureDelta ? ToFahrenheitDelta(displayMin) : ToFahrenheit(displayMin);
+                        displayMax = rb.IsTemperatureDelta ? ToFahrenheitDelta(displayMax) : ToFahrenheit(displayMax);
+                        displayStep = ToFahrenheitDelta(displayStep);
+                        dp = GetFahrenheitDecimalPlaces(displayStep, dp);
                     }
 
                     nud.DecimalPlaces = dp;
-                    nud.Minimum = minCelsius;
-                    nud.Maximum = maxCelsius;
-                    nud.Increment = stepCelsius;
+                    nud.Minimum = displayMin;
+                    nud.Maximum = displayMax;
+                    nud.Increment = displayStep;
 
                     decimal effective = rb.UiToDisplay(rb.LastUiValue);
                     nud.Value = Math.Max(nud.Minimum, Math.Min(nud.Maximum, effective));
@@ -554,13 +553,7 @@ namespace ClimateSyncTool
 
         private static int GetDecimalPlaces(decimal number)
         {
-            string text = number.ToString(CultureInfo.InvariantCulture);
-            return GetDecimalPlaces(text);
-        }
-
-        private static decimal ToFahrenheitStep(decimal celsiusStep)
-        {
-            return celsiusStep * 9m / 5m;
+            return GetDecimalPlaces(number.ToString(CultureInfo.InvariantCulture));
         }
 
         private static decimal ToFahrenheitDelta(decimal celsius)
@@ -636,7 +629,7 @@ namespace ClimateSyncTool
             try
             {
                 using CancellationTokenSource writeCts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-                if (rb.Width == 0)
+                if (rb.Width == ParamWidth.Single)
                 {
                     await client.WriteSingleAsync(rb.Address, rawToWrite, writeCts.Token);
                 }
@@ -693,7 +686,7 @@ namespace ClimateSyncTool
                 for (int i = 0; i < rb.Addresses.Count; i++)
                 {
                     using CancellationTokenSource writeCts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-                    if (rb.Width == 0)
+                    if (rb.Width == ParamWidth.Single)
                     {
                         await client.WriteSingleAsync(rb.Addresses[i], rawValues[i], writeCts.Token);
                     }
@@ -762,7 +755,7 @@ namespace ClimateSyncTool
         private static void UpdateComboBoxWidths(ComboBox comboBox)
         {
             int maxWidth = 0;
-            foreach (object item in comboBox.Items.Cast<object>())
+            foreach (object item in comboBox.Items)
             {
                 string? text = comboBox.GetItemText(item);
                 maxWidth = Math.Max(maxWidth, MeasureComboBoxTextWidth(comboBox, text ?? string.Empty));
@@ -776,8 +769,7 @@ namespace ClimateSyncTool
                 comboBox.Width = selectedWidth;
             }
 
-            int dropDownWidth = Math.Max(maxWidth, comboBox.Width);
-            comboBox.DropDownWidth = dropDownWidth;
+            comboBox.DropDownWidth = Math.Max(maxWidth, comboBox.Width);
             UpdateScrollMinSizeFromChild(comboBox);
         }
 

@@ -10,8 +10,7 @@ public sealed partial class UiGenerator
 {
     private static Panel MakeRootPanel()
     {
-        Panel p = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(15) };
-        return p;
+        return new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(15) };
     }
 
     private static Label MakeTabDescription(string text)
@@ -410,7 +409,7 @@ public sealed partial class UiGenerator
         modeButton.Click += (_, __) =>
         {
             if (IsZoneFanOnly(
-                    GetZoneParamValue(state.Zone, 3),
+                    GetZoneParamValue(state.Zone, ZoneHeatingTypeDipParamId),
                     GetZoneParamValue(state.Zone, ZoneApplicationTypeParamId)))
             {
                 ApplyZoneModeLocks(state);

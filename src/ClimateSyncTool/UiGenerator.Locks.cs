@@ -8,13 +8,13 @@ public sealed partial class UiGenerator
     {
         for (var zone = 1; zone <= 8; zone++)
         {
-            var floorHeatingEnableAddress = zone * 100 + 2;
-            if (!values.TryGetValue(floorHeatingEnableAddress, out var floorHeatingEnableRaw))
+            var floorLimitDipAddress = zone * 100 + ZoneFloorLimitDipParamId;
+            if (!values.TryGetValue(floorLimitDipAddress, out var floorLimitDipRaw))
             {
                 continue;
             }
 
-            var floorLimitActive = floorHeatingEnableRaw != 0;
+            var floorLimitActive = floorLimitDipRaw != 0;
             var floorLimitBindings = _bindingsByTab.Values
                 .SelectMany(list => list)
                 .Where(rb => rb.Zone == zone)
@@ -26,8 +26,8 @@ public sealed partial class UiGenerator
             var followSensorBinding = floorLimitBindings.FirstOrDefault(rb => string.Equals(rb.Item.Key, ZoneFloorLimitFollowSensorKey, StringComparison.OrdinalIgnoreCase) && rb.Editor is ComboBox);
 
             var enableAddress = zone * 100 + ZoneLimitEnabledParamId;
-            var limitAddress = zone * 100 + 27;
-            var dropAddress = zone * 100 + 28;
+            var limitAddress = zone * 100 + ZoneLimitValueParamId;
+            var dropAddress = zone * 100 + ZoneLimitDropParamId;
             var followSensorAddress = zone * 100 + ZoneFloorLimitFollowSensorParamId;
 
             int? enableRaw = values.TryGetValue(enableAddress, out var enableValue) ? enableValue : null;
@@ -62,18 +62,18 @@ public sealed partial class UiGenerator
                 continue;
             }
 
-            var heaterControlSourceAddress = zone * 100 + ZoneRoomTempSourceParamId;
-            var roomTempSourceAddress = zone * 100 + 40;
-            int? heaterControlSourceRaw = values.TryGetValue(heaterControlSourceAddress, out var heaterControlSourceValue) ? heaterControlSourceValue : null;
+            var roomTempSourceAddress = zone * 100 + ZoneRoomTempSourceParamId;
+            var followSensorAddress = zone * 100 + ZoneTempFollowSensorParamId;
             int? roomTempSourceRaw = values.TryGetValue(roomTempSourceAddress, out var roomTempSourceValue) ? roomTempSourceValue : null;
+            int? followSensorRaw = values.TryGetValue(followSensorAddress, out var followSensorValue) ? followSensorValue : null;
 
-            var zoneFollowsSensor = heaterControlSourceRaw is 0 or 1;
+            var zoneFollowsSensor = roomTempSourceRaw is 0 or 1;
             Interlocked.Increment(ref followSensorBinding.SuppressEvents);
             try
             {
-                if (roomTempSourceRaw.HasValue)
+                if (followSensorRaw.HasValue)
                 {
-                    followSensorBinding.SetFromRaw(roomTempSourceRaw.Value);
+                    followSensorBinding.SetFromRaw(followSensorRaw.Value);
                 }
 
                 cb.Enabled = zoneFollowsSensor && !followSensorBinding.Item.IsReadOnly;
@@ -101,7 +101,7 @@ public sealed partial class UiGenerator
                 return;
             }
 
-            var options = (rb.BaseOptions?.ToList() ?? new List<EnumOption>()).ToList();
+            var options = rb.BaseOptions?.ToList() ?? new List<EnumOption>();
             cb.DisplayMember = "Label";
             cb.ValueMember = "Value";
             cb.DataSource = options;
@@ -176,7 +176,7 @@ public sealed partial class UiGenerator
 
     private void ApplyModbusLineLocks(IReadOnlyDictionary<int, int> values)
     {
-        for (var line = 0; line < 3; line++)
+        for (var line = 0; line < ModbusLineCount; line++)
         {
             var lineTypeAddress = ModbusLineTypeParamStart + line;
             var tableAddress = ModbusLineTableParamStart + line;
@@ -195,7 +195,7 @@ public sealed partial class UiGenerator
                 continue;
             }
 
-            var isMaster = selectedLineType == 1;
+            var isMaster = selectedLineType == ModbusLineMasterValue;
             int? tableRaw = values.TryGetValue(tableAddress, out var tableValue) ? tableValue : null;
             ApplyModbusLineLockState(binding, cb, isMaster, tableRaw);
         }
@@ -204,7 +204,7 @@ public sealed partial class UiGenerator
     private void ApplyModbusLineLockFromSelection(RowBinding typeBinding, int lineTypeValue)
     {
         var line = typeBinding.Address - ModbusLineTypeParamStart;
-        if (line < 0 || line >= 3)
+        if (line < 0 || line >= ModbusLineCount)
         {
             return;
         }
@@ -224,7 +224,7 @@ public sealed partial class UiGenerator
             cached[typeBinding.Address] = lineTypeValue;
         }
 
-        var isMaster = lineTypeValue == 1;
+        var isMaster = lineTypeValue == ModbusLineMasterValue;
         int? tableRaw = null;
         if (_cachedAllParams is not null && _cachedAllParams.TryGetValue(tableAddress, out var raw))
         {
@@ -248,7 +248,7 @@ public sealed partial class UiGenerator
                 return;
             }
 
-            var options = (rb.BaseOptions?.ToList() ?? new List<EnumOption>()).ToList();
+            var options = rb.BaseOptions?.ToList() ?? new List<EnumOption>();
             cb.DisplayMember = "Label";
             cb.ValueMember = "Value";
             cb.DataSource = options;
@@ -284,7 +284,7 @@ public sealed partial class UiGenerator
         }
 
         var locked = heatCommandDipValue == 0;
-        int? targetRaw = values.TryGetValue(28, out var targetValue) ? targetValue : null;
+        int? targetRaw = values.TryGetValue(CommonHeatCommandTargetParamId, out var targetValue) ? targetValue : null;
         ApplyHeatCommandTargetLockState(heatCommandTargetBinding, cb, locked, targetRaw);
     }
 
@@ -323,7 +323,7 @@ public sealed partial class UiGenerator
                 return;
             }
 
-            var options = (rb.BaseOptions?.ToList() ?? new List<EnumOption>()).ToList();
+            var options = rb.BaseOptions?.ToList() ?? new List<EnumOption>();
             cb.DisplayMember = "Label";
             cb.ValueMember = "Value";
             cb.DataSource = options;
@@ -359,7 +359,7 @@ public sealed partial class UiGenerator
             }
             else
             {
-                var options = (rb.BaseOptions?.ToList() ?? new List<EnumOption>()).ToList();
+                var options = rb.BaseOptions?.ToList() ?? new List<EnumOption>();
                 cb.DisplayMember = "Label";
                 cb.ValueMember = "Value";
                 cb.DataSource = options;
@@ -406,7 +406,7 @@ public sealed partial class UiGenerator
         {
             await Task.Delay(300);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-            var raw = matches[0].Width == 0
+            var raw = matches[0].Width == ParamWidth.Single
                 ? await client.ReadSingleAsync(address, cts.Token)
                 : await client.ReadDoubleAsync(address, cts.Token);
             foreach (var rb in matches)

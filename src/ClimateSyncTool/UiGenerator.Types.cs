@@ -86,10 +86,9 @@ public sealed partial class UiGenerator
                 }
                 else if (Editor is NumericUpDown ud)
                 {
-                    var uiValue = ui;
-                    var display = UiToDisplay(uiValue);
+                    var display = UiToDisplay(ui);
                     ud.Value = Math.Max(ud.Minimum, Math.Min(ud.Maximum, display));
-                    LastUiValue = uiValue;
+                    LastUiValue = ui;
                 }
             }
             finally

@@ -116,8 +116,8 @@ public sealed partial class UiGenerator
         var selectedMode = ModeOptions.ElementAtOrDefault(state.ModeIndex)?.Label ?? string.Empty;
         var autoModeDip = GetCommonParamValue(CommonAutoModeDipParamId);
         var heatCommandDip = GetCommonParamValue(CommonHeatCommandDipParamId);
-        var generalHeatingForceBit = GetCommonParamValue(28);
-        var zoneHeatingType = GetZoneParamValue(state.Zone, 3);
+        var heatCommandTarget = GetCommonParamValue(CommonHeatCommandTargetParamId);
+        var zoneHeatingType = GetZoneParamValue(state.Zone, ZoneHeatingTypeDipParamId);
         var zoneApplicationType = GetZoneParamValue(state.Zone, ZoneApplicationTypeParamId);
 
         if (IsZoneFanOnly(zoneHeatingType, zoneApplicationType))
@@ -162,7 +162,7 @@ public sealed partial class UiGenerator
 
                 if (heatCommandDip == 1)
                 {
-                    if (generalHeatingForceBit == 0)
+                    if (heatCommandTarget == 0)
                     {
                         if (zoneHeatingType == 0)
                         {
@@ -179,7 +179,7 @@ public sealed partial class UiGenerator
                             return "Radiator";
                         }
                     }
-                    else if (generalHeatingForceBit == 1)
+                    else if (heatCommandTarget == 1)
                     {
                         if (zoneHeatingType == 0)
                         {
@@ -265,7 +265,7 @@ public sealed partial class UiGenerator
 
     private void ApplyZoneModeLocks(ZoneControlState state)
     {
-        var zoneHeatingType = GetZoneParamValue(state.Zone, 3);
+        var zoneHeatingType = GetZoneParamValue(state.Zone, ZoneHeatingTypeDipParamId);
         var zoneApplicationType = GetZoneParamValue(state.Zone, ZoneApplicationTypeParamId);
         var isFanOnly = IsZoneFanOnly(zoneHeatingType, zoneApplicationType);
 
@@ -473,7 +473,7 @@ public sealed partial class UiGenerator
         }
 
         // Zone status format is whitespace-separated, typically:
-        // Status Relay Mode Fan Setpoint UnknownTemp Temp1 [°C*/°C*] [Temp2] [Temp3] ErrorCode
+        // Status Relay Mode Fan Setpoint RoomTemp FloorTemp [°C*/°C*] [Temp2] [Temp3] ErrorCode
         var tokens = remainder.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (tokens.Length < 3)
         {
@@ -538,7 +538,7 @@ public sealed partial class UiGenerator
         }
 
         var setpoint = temps[0].Value;
-        var unknown = temps[1].Value;
+        var roomTemp = temps[1].Value;
         var floorTemp = temps[2].Value;
 
         if (!floorAlert)
@@ -624,7 +624,7 @@ public sealed partial class UiGenerator
             mode,
             fan,
             setpoint,
-            unknown,
+            roomTemp,
             floorTemp,
             rcTemp,
             acTemp,
@@ -774,7 +774,7 @@ public sealed partial class UiGenerator
 
     private void UpdateTemperatureLabels(ZoneControlState state, bool useFahrenheit)
     {
-        state.RoomTempFollowZone = GetFollowedZone(state.Zone, 40);
+        state.RoomTempFollowZone = GetFollowedZone(state.Zone, ZoneTempFollowSensorParamId);
         state.FloorTempFollowZone = GetFollowedZone(state.Zone, ZoneFloorLimitFollowSensorParamId);
         state.RoomTempLabel.Text = FormatTemperatureWithFollowedZone(state.RoomTempCelsius, state.RoomTempFollowZone, useFahrenheit);
         state.FloorTempLabel.Text = FormatTemperatureWithFollowedZone(state.FloorTempCelsius, state.FloorTempFollowZone, useFahrenheit);

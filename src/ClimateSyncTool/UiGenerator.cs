@@ -17,7 +17,6 @@ public sealed partial class UiGenerator
     private bool _suppressNameTextEvents;
     private bool _nameValuesConfirmed;
     private const int ZoneEnableParamId = 1;
-    private const int ZoneControlEnableParamId = 2;
     private const int ZoneFloorLimitDipParamId = 2;
     private const int ZoneHeatingTypeDipParamId = 3;
     private const int ZoneLimitEnabledParamId = 26;
@@ -796,8 +795,8 @@ public sealed partial class UiGenerator
         var active = new List<int>();
         for (var zone = 1; zone <= 8; zone++)
         {
-            var enableParam = zone * 100 + ZoneEnableParamId;
-            if (values.TryGetValue(enableParam, out var enabled))
+            var enableAddress = zone * 100 + ZoneEnableParamId;
+            if (values.TryGetValue(enableAddress, out var enabled))
             {
                 if (enabled != 0)
                 {
