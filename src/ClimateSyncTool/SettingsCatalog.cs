@@ -572,9 +572,9 @@ namespace ClimateSyncTool
 
         private static SettingGroup BuildFreezeProtectionGroup()
         {
-            int maxTemp = 30; int stepv = 1;
+            int maxTriggerTemp = 30; int step = 1;
 
-            int max = 40;
+            int maxDeactivateTemp = 40;
 
             return new SettingGroup
             {
@@ -600,7 +600,7 @@ namespace ClimateSyncTool
                 IsZoneParam = true,
                 ParamId = 52, Width = ParamWidth.Single,
                 Ui = UiKind.IntNumber,
-                Min = 0, Max = maxTemp, Step = stepv,
+                Min = 0, Max = maxTriggerTemp, Step = step,
                 Units = "°C",
                 RawToUi = raw => raw, UiToRaw = ui => (int)ui
             },
@@ -611,7 +611,7 @@ namespace ClimateSyncTool
                 IsZoneParam = true,
                 ParamId = 53, Width = ParamWidth.Single,
                 Ui = UiKind.IntNumber,
-                Min = 0, Max = max, Step = stepv,
+                Min = 0, Max = maxDeactivateTemp, Step = step,
                 Units = "°C",
                 RawToUi = raw => raw, UiToRaw = ui => (int)ui
             },
@@ -822,7 +822,7 @@ namespace ClimateSyncTool
         }
         private static SettingGroup BuildGlobalFloorReactivationDropGroup()
         {
-            int maxT = 20; int stepxy = 1;
+            int maxDrop = 20; int step = 1;
 
             return new SettingGroup
             {
@@ -838,7 +838,7 @@ namespace ClimateSyncTool
                     IsZoneParam = false,
                     ParamId = 41, Width = ParamWidth.Single,
                     Ui = UiKind.IntNumber,
-                    Min = 0, Max = maxT, Step = stepxy,
+                    Min = 0, Max = maxDrop, Step = step,
                     Units = "°C",
                     RawToUi = raw => raw, UiToRaw = ui => (int)ui
                 }
