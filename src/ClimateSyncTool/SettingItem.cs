@@ -59,7 +59,7 @@ public sealed class SettingItem
     // Optional: control how wide the combobox dropdown list is, in "characters" (not pixels).
     public int? DropdownWidthChars { get; init; }
 
-    // For numeric ranges (shown as hint text in grid)
+    // For numeric ranges (the editor's minimum, maximum and increment)
     public decimal? Min { get; init; }
     public decimal? Max { get; init; }
     public decimal? Step { get; init; }
@@ -98,8 +98,7 @@ public sealed class SettingGroup
     public string Header { get; init; } = "";
     public IReadOnlyList<SettingItem> Items { get; init; } = Array.Empty<SettingItem>();
 
-    // ===== HOVER-ONLY DOC (NOT DISPLAYED IN GRID) =====
-    // Group note (section header hover tooltip)
+    // Group note (shown as a label under the section header)
     public string? Note { get; init; }
 
     // Optional full tooltip override.
