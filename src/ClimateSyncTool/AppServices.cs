@@ -7,10 +7,10 @@ using System.Windows.Forms;
 
 namespace ClimateSyncTool;
 /// <summary>
-/// Summary of values updated from an imported logfile.
+/// Summary of values written to the device from an imported CSV file.
 /// </summary>
 /// <param name="RowsProcessed">Total number of rows read from the file.</param>
-/// <param name="ValuesApplied">Number of values written to the form.</param>
+/// <param name="ValuesApplied">Number of values written to the device.</param>
 /// <param name="RowsSkipped">Number of rows that were ignored.</param>
 public readonly record struct ImportResult(int RowsProcessed, int ValuesApplied, int RowsSkipped);
 /// <summary>

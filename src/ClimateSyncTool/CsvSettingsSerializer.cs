@@ -66,8 +66,7 @@ public sealed class CsvSettingsSerializer
                 EscapeCsv(rawText),
                 EscapeCsv(descriptionText)
             };
-            var line = string.Join(",", fields);
-            await writer.WriteLineAsync(line);
+            await writer.WriteLineAsync(string.Join(",", fields));
             lastZone = entry.Zone;
         }
     }
@@ -194,7 +193,7 @@ public sealed class CsvSettingsSerializer
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-                if (row.Entry.Item.Width == 0)
+                if (row.Entry.Item.Width == ParamWidth.Single)
                 {
                     await client.WriteSingleAsync(row.Entry.Address, row.RawValue, cts.Token);
                 }
@@ -364,15 +363,15 @@ public sealed class CsvSettingsSerializer
     {
         if (!string.IsNullOrEmpty(importNames.ClimateSyncName))
         {
-            var currentAddrName = NormalizeNameForComparison(currentNames.ClimateSyncName);
-            if (!string.Equals(importNames.ClimateSyncName, currentAddrName, StringComparison.Ordinal))
+            var currentClimateSyncName = NormalizeNameForComparison(currentNames.ClimateSyncName);
+            if (!string.Equals(importNames.ClimateSyncName, currentClimateSyncName, StringComparison.Ordinal))
             {
-                log($"Import diff: ClimateSync Name | CSV={importNames.ClimateSyncName} | Device={currentAddrName} | Decision=APPLIED");
+                log($"Import diff: ClimateSync Name | CSV={importNames.ClimateSyncName} | Device={currentClimateSyncName} | Decision=APPLIED");
                 await SendNameCommandAsync(client, log, 0, importNames.ClimateSyncName);
             }
             else
             {
-                log($"Import diff: ClimateSync Name | CSV={importNames.ClimateSyncName} | Device={currentAddrName} | Decision=SKIPPED");
+                log($"Import diff: ClimateSync Name | CSV={importNames.ClimateSyncName} | Device={currentClimateSyncName} | Decision=SKIPPED");
             }
         }
 
@@ -425,7 +424,7 @@ public sealed class CsvSettingsSerializer
 
     private static bool TryParseNames(IReadOnlyList<string> lines, out DeviceNames names)
     {
-        string? nameAddr = null;
+        string? climateSyncName = null;
         var zoneNames = new Dictionary<int, string>();
         var sawName = false;
         foreach (var rawLine in lines)
@@ -436,10 +435,10 @@ public sealed class CsvSettingsSerializer
                 continue;
             }
 
-            var m = Regex.Match(line, @"^\s*ClimateSync\s+name\s*:\s*(.*)$", RegexOptions.IgnoreCase);
-            if (m.Success)
+            var nameMatch = Regex.Match(line, @"^\s*ClimateSync\s+name\s*:\s*(.*)$", RegexOptions.IgnoreCase);
+            if (nameMatch.Success)
             {
-                nameAddr = NormalizeNameForImport(m.Groups[1].Value);
+                climateSyncName = NormalizeNameForImport(nameMatch.Groups[1].Value);
                 sawName = true;
                 continue;
             }
@@ -453,7 +452,7 @@ public sealed class CsvSettingsSerializer
             }
         }
 
-        names = new DeviceNames(nameAddr, zoneNames);
+        names = new DeviceNames(climateSyncName, zoneNames);
         return sawName;
     }
 
@@ -553,7 +552,7 @@ public sealed class CsvSettingsSerializer
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-                int raw = entry.Item.Width == 0 ? await client.ReadSingleAsync(entry.Address, cts.Token)
+                int raw = entry.Item.Width == ParamWidth.Single ? await client.ReadSingleAsync(entry.Address, cts.Token)
                                                 : await client.ReadDoubleAsync(entry.Address, cts.Token);
                 values[entry.Address] = raw;
             }
@@ -595,7 +594,7 @@ public sealed class CsvSettingsSerializer
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(6));
-                int raw = entry.Item.Width == 0 ? await client.ReadSingleAsync(entry.Address, cts.Token)
+                int raw = entry.Item.Width == ParamWidth.Single ? await client.ReadSingleAsync(entry.Address, cts.Token)
                                                 : await client.ReadDoubleAsync(entry.Address, cts.Token);
                 values[entry.Address] = raw;
             }

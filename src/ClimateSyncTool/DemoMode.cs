@@ -86,14 +86,14 @@ internal static class DemoParameterSeeder
         var availableZones = new HashSet<int>(zones.Select(z => z.Id));
         for (var zone = 1; zone <= 8; zone++)
         {
-            var fan = zone * 100 + 1;
-            values[fan] = availableZones.Contains(zone) ? 1 : 0;
+            var zoneEnableAddress = zone * 100 + 1;
+            values[zoneEnableAddress] = availableZones.Contains(zone) ? 1 : 0;
 
-            var floor = zone * 100 + 2;
-            values[floor] = zone == 3 ? 1 : 0;
+            var floorLimitDipAddress = zone * 100 + 2;
+            values[floorLimitDipAddress] = zone == 3 ? 1 : 0;
 
-            var rc = zone * 100 + 3;
-            values[rc] = zone == 4 ? 1 : 0;
+            var heatingTypeDipAddress = zone * 100 + 3;
+            values[heatingTypeDipAddress] = zone == 4 ? 1 : 0;
         }
 
         values[19] = 1;
