@@ -266,26 +266,26 @@ public sealed class ClimateSyncClient : IClimateSyncClient
             return false;
 
         // Parse requested addr, val
-        var m = Regex.Match(
+        var commandMatch = Regex.Match(
             cmd,
             @"^(WS|WD)\s*(-?\d+)\s*,\s*(-?\d+)\s*$",
             RegexOptions.IgnoreCase);
 
-        if (!m.Success) return false;
+        if (!commandMatch.Success) return false;
 
-        int reqAddr = int.Parse(m.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
-        int reqVal = int.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
+        int reqAddr = int.Parse(commandMatch.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+        int reqVal = int.Parse(commandMatch.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
 
         // Accept if the returned line is exactly "addr=val" or "addr:val" or "addr,val" etc.
-        var m2 = Regex.Match(
+        var replyMatch = Regex.Match(
             line,
             @"^\s*(-?\d+)\s*[:=,]\s*(-?\d+)\s*$",
             RegexOptions.CultureInvariant);
 
-        if (!m2.Success) return false;
+        if (!replyMatch.Success) return false;
 
-        int gotAddr = int.Parse(m2.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-        int gotVal = int.Parse(m2.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
+        int gotAddr = int.Parse(replyMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        int gotVal = int.Parse(replyMatch.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture);
 
         return gotAddr == reqAddr && gotVal == reqVal;
     }
@@ -352,8 +352,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
         if (ms.Count < 2) return false;
 
         // (address, value) — value is the last number on the line
-        var valStr = ms[^1].Value;
-        value = int.Parse(valStr, System.Globalization.CultureInfo.InvariantCulture);
+        value = int.Parse(ms[^1].Value, System.Globalization.CultureInfo.InvariantCulture);
         return true;
     }
 

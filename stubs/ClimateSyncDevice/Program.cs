@@ -157,13 +157,13 @@ namespace ClimateSyncDevice
 
         private string? SetZone(string what, int zone, decimal value)
         {
-            var z = zones[zone];
+            var state = zones[zone];
             bool whole = value == decimal.Truncate(value);
             switch (what)
             {
-                case "mode" when whole && value >= 0 && value <= 6: z.Mode = (int)value; return null;
-                case "fs" when whole && value >= 0 && value <= 5: z.Fan = (int)value; return null;
-                case "st" when value >= 1 && value <= 85: z.Setpoint = value; return null;
+                case "mode" when whole && value >= 0 && value <= 6: state.Mode = (int)value; return null;
+                case "fs" when whole && value >= 0 && value <= 5: state.Fan = (int)value; return null;
+                case "st" when value >= 1 && value <= 85: state.Setpoint = value; return null;
                 default: return "ERR\r\n";
             }
         }
@@ -191,14 +191,14 @@ namespace ClimateSyncDevice
                 // The zone relay calls for heat (or cooling, in Cool) while the room is off the setpoint.
                 bool relay = s.On && s.Mode != 5 && (s.Mode == 0 ? s.Room > s.Setpoint : s.Room < s.Setpoint);
                 sb.Append($"Zone{z} {OnOff(s.On)} {OnOff(relay)} {ModeWord(s.Mode)} {FanWords[s.Fan]} ")
-                  .Append($"{T(s.Setpoint)} {T(s.Room)} {T(s.Floor)} {T(s.Rc)} {T(s.Ac)} {s.Error}\r\n");
+                  .Append($"{FormatCelsius(s.Setpoint)} {FormatCelsius(s.Room)} {FormatCelsius(s.Floor)} {FormatCelsius(s.Rc)} {FormatCelsius(s.Ac)} {s.Error}\r\n");
             }
             return sb.ToString();
         }
 
         private static string OnOff(bool on) => on ? "ON" : "OFF";
 
-        private static string T(decimal celsius) => celsius.ToString("0.0", CultureInfo.InvariantCulture) + "C";
+        private static string FormatCelsius(decimal celsius) => celsius.ToString("0.0", CultureInfo.InvariantCulture) + "C";
 
         // Words the tool's FindModeIndex knows; Dry (3) is shown as Auto.
         private static string ModeWord(int mode) => mode switch

@@ -28,25 +28,24 @@ namespace ClimateSyncTool
             };
 
             var fixedColumnWidth = 85;
-            var limitReachedColumnWidth = TextRenderer.MeasureText(new string('0', 33), table.Font).Width;
-            var errorCodeColumnWidth = TextRenderer.MeasureText(new string('0', 10), table.Font).Width;
+            var modeTargetColumnWidth = TextRenderer.MeasureText(new string('0', 33), table.Font).Width;
+            var setpointColumnWidth = TextRenderer.MeasureText(new string('0', 10), table.Font).Width;
             var numericColumnWidth = TextRenderer.MeasureText("000000000", table.Font).Width + 12;
-            var limitSetColumnWidth = TextRenderer.MeasureText("0000000", table.Font).Width + 12;
-            var roomTempColumnWidth = numericColumnWidth;
+            var limitColumnWidth = TextRenderer.MeasureText("0000000", table.Font).Width + 12;
 
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90)); // Zone
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, fixedColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, fixedColumnWidth));
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, limitReachedColumnWidth)); // Mode Target
+            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, modeTargetColumnWidth)); // Mode Target
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, fixedColumnWidth));
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, errorCodeColumnWidth));
+            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, setpointColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, limitSetColumnWidth));
+            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, limitColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
             table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
-            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, roomTempColumnWidth));
+            table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, numericColumnWidth));
 
             table.GrowStyle = TableLayoutPanelGrowStyle.FixedSize;
 
@@ -54,8 +53,7 @@ namespace ClimateSyncTool
 
             for (var zone = 1; zone <= TotalZones; zone++)
             {
-                var row = AddZoneRow(table, zone);
-                _rows[zone] = row;
+                _rows[zone] = AddZoneRow(table, zone);
             }
 
             var wrap = new Panel
