@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Ports;
-using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection.Emit;
 using System.Windows.Forms;
 
 namespace ClimateSyncTool;

@@ -1,6 +1,4 @@
 using System.Globalization;
-using System.IO.Ports;
-using System.Text.Json;
 
 namespace ClimateSyncTool;
 

@@ -1,5 +1,3 @@
-using System.Net.NetworkInformation;
-
 namespace ClimateSyncTool;
 
 public sealed partial class UiGenerator
