@@ -5,7 +5,7 @@ public class DemoModeTests
     [Fact]
     public void DemoFillsTheTabsAnswersTheTerminalAndExitRestoresThePlaceholders() => UiThread.Run(async () =>
     {
-        using var form = NetworkJobTests.NewMainForm();
+        using var form = NetworkTests.NewMainForm();
         var tabs = Forms.Find<TabControl>(form, "tabs");
         Forms.Call(form, "btnDemo_Click", form, EventArgs.Empty);
         await Forms.Until(() => tabs.TabPages.Count == 13

@@ -8,7 +8,7 @@ public class ErrorReportingTests
     [Fact]
     public void AnUnobservedTaskErrorReachesTheTerminalThroughReportGlobalException() => UiThread.Run(async () =>
     {
-        using var form = NetworkJobTests.NewMainForm();
+        using var form = NetworkTests.NewMainForm();
         typeof(Program).GetMethod("RegisterGlobalExceptionHandlers", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, new object[] { form });
 

@@ -117,7 +117,7 @@ public class LoggingAndPlaybackTests
         settings.LogFolder = "/tmp/cs-logs";
         settings.LoggingIntervalSeconds = 300;
         settings.Save();
-        using var form = NetworkJobTests.NewMainForm();
+        using var form = NetworkTests.NewMainForm();
         var tabs = Forms.Find<TabControl>(form, "tabs");
         Forms.Call(form, "btnDemo_Click", form, EventArgs.Empty);
         await Forms.Until(() => Forms.Tab(tabs, "Control").Controls.Find("txtLogFolder", true).Length == 1, "the logging box");

@@ -5,10 +5,10 @@ using System.Text;
 namespace ClimateSyncTool.Tests;
 
 /// <summary>
-/// The network jobs through MainForm, against the stand-in device on the tool's port 10102
+/// Scanning, probing and connecting over the network through MainForm, against the stand-in device on the tool's port 10102
 /// (run inside ../shared/isolated, as CI does). The form is not shown, so it scans nothing.
 /// </summary>
-public class NetworkJobTests
+public class NetworkTests
 {
     private static async Task<object> ProbeAsync(MainForm form) =>
         (await Forms.CallAsync(form, "ProbeNetworkDeviceAsync", IPAddress.Loopback, CancellationToken.None))!;
