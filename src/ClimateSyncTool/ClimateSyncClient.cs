@@ -76,10 +76,15 @@ public sealed class ClimateSyncClient : IClimateSyncClient
                 if (trimmed.Equals(trimmedCmd, StringComparison.OrdinalIgnoreCase))
                     return;
 
-                lines.Add(trimmed);
-                if (lines.Count >= maxLines)
+                // The reader thread calls this: once the result is set, the list is the caller's.
+                lock (lines)
                 {
-                    tcs.TrySetResult(lines);
+                    if (tcs.Task.IsCompleted) return;
+                    lines.Add(trimmed);
+                    if (lines.Count >= maxLines)
+                    {
+                        tcs.TrySetResult(lines);
+                    }
                 }
             };
             _session.LineReceived += handler;
@@ -87,7 +92,9 @@ public sealed class ClimateSyncClient : IClimateSyncClient
             using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeoutCts.CancelAfter(timeout);
             using var registration = timeoutCts.Token.Register(() =>
-                tcs.TrySetResult(lines));
+            {
+                lock (lines) tcs.TrySetResult(lines);
+            });
 
             _session.SendCommand(command);
             return await tcs.Task;
@@ -107,6 +114,7 @@ public sealed class ClimateSyncClient : IClimateSyncClient
         await _ioGate.WaitAsync(ct);
         try
         {
+            using var pendingReply = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var lineTask = WaitForResponseAsync(
                 cmd,
                 line =>
@@ -114,9 +122,9 @@ public sealed class ClimateSyncClient : IClimateSyncClient
                     // A valid response generally contains an integer and is NOT just an echo like "RS5"
                     return IsErrorLine(line) || IsValueLine(cmd, line);
                 },
-                ct);
+                pendingReply.Token);
 
-            _session.SendCommand(cmd);
+            SendOrCancelReply(cmd, pendingReply);
 
             var line = await lineTask;
             return ParseIntFromLine(cmd, line);
@@ -132,12 +140,13 @@ public sealed class ClimateSyncClient : IClimateSyncClient
         await _ioGate.WaitAsync(ct);
         try
         {
+            using var pendingReply = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var lineTask = WaitForResponseAsync(
                 cmd,
                 line => IsErrorLine(line) || IsOkLine(line) || IsWriteAckLine(cmd, line),
-                ct);
+                pendingReply.Token);
 
-            _session.SendCommand(cmd);
+            SendOrCancelReply(cmd, pendingReply);
 
             var line = await lineTask;
             if (IsErrorLine(line))
@@ -155,9 +164,10 @@ public sealed class ClimateSyncClient : IClimateSyncClient
         try
         {
             var data = new Dictionary<int, int>();
-            var collectTask = WaitForBulkResponseAsync(cmd, data, ct);
+            using var pendingReply = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var collectTask = WaitForBulkResponseAsync(cmd, data, pendingReply.Token);
 
-            _session.SendCommand(cmd);
+            SendOrCancelReply(cmd, pendingReply);
 
             try
             {
@@ -173,6 +183,20 @@ public sealed class ClimateSyncClient : IClimateSyncClient
         finally
         {
             _ioGate.Release();
+        }
+    }
+
+    // A command that could not be sent gets no reply: end the wait, so that its line handler is removed.
+    private void SendOrCancelReply(string cmd, CancellationTokenSource pendingReply)
+    {
+        try
+        {
+            _session.SendCommand(cmd);
+        }
+        catch
+        {
+            pendingReply.Cancel();
+            throw;
         }
     }
 

@@ -53,6 +53,28 @@ public class ClimateSyncClientTests
     }
 
     [Fact]
+    public async Task LinesRequestStopsTakingLinesAtItsMaximum()
+    {
+        var client = ClientAnswering(_ => Enumerable.Range(1, 5000).Select(i => $"line {i}"));
+
+        var lines = await client.RequestLinesAsync("ls", 2, TimeSpan.FromSeconds(3));
+
+        Assert.Equal(new[] { "line 1", "line 2" }, lines);
+    }
+
+    [Fact]
+    public async Task ACommandThatCannotBeSentLeavesNoReplyHandlerBehind()
+    {
+        var session = new ScriptedSession(_ => throw new IOException("session closed"));
+        var client = new ClimateSyncClient(session);
+
+        await Assert.ThrowsAsync<IOException>(() => client.ReadSingleAsync(27));
+        await Assert.ThrowsAsync<IOException>(() => client.WriteSingleAsync(27, 1));
+        await Assert.ThrowsAsync<IOException>(() => client.ReadAllAsync());
+        await Forms.Until(() => session.LineListeners == 0, "the reply handlers to be removed", 5);
+    }
+
+    [Fact]
     public async Task ReadWithNoReplyEndsWithTheToken()
     {
         var client = ClientAnswering(_ => Array.Empty<string>());

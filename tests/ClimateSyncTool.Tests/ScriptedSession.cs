@@ -8,6 +8,7 @@ internal sealed class ScriptedSession : IClimateSyncSession
     public ScriptedSession(Func<string, IEnumerable<string>> reply) => _reply = reply;
 
     public List<string> Sent { get; } = new();
+    public int LineListeners => LineReceived?.GetInvocationList().Length ?? 0;
     public bool IsOpen { get; private set; } = true;
     public event Action<string>? LineReceived;
     public event Action<string>? RawReceived;
