@@ -1066,8 +1066,16 @@ public partial class MainForm : Form
         handshakeCts.CancelAfter(TimeSpan.FromSeconds(2));
 
         var command = Encoding.ASCII.GetBytes($"{HandshakeCommand}\r");
-        await stream.WriteAsync(command, 0, command.Length, handshakeCts.Token);
-        await stream.FlushAsync(handshakeCts.Token);
+        try
+        {
+            await stream.WriteAsync(command, 0, command.Length, handshakeCts.Token);
+            await stream.FlushAsync(handshakeCts.Token);
+        }
+        catch
+        {
+            // A host that resets or stalls the connection is no device; the scan goes on.
+            return null;
+        }
 
         var buffer = new byte[512];
         var builder = new StringBuilder();
@@ -1139,7 +1147,8 @@ public partial class MainForm : Form
                 }
 
                 buffer.Remove(0, removeLength);
-                return line.Length > 0;
+                // A chunk that starts with a line break holds no line before it: take the next one.
+                return line.Length > 0 || TryExtractLine(buffer, out line);
             }
         }
 
@@ -1730,10 +1739,11 @@ public partial class MainForm : Form
         // including demo mode, until the session scope is disposed.
         btnExportCsv.Enabled = !isSessionActive && _client is not null && _client.IsConnected;
         btnImportCsv.Enabled = !isSessionActive && _client is not null && _client.IsConnected;
-        btnConnect.Enabled = !isSessionActive && !_isDemoMode;
-        btnConnectNetwork.Enabled = !isSessionActive && !_isDemoMode;
-        btnDisconnect.Enabled = !isSessionActive && !_isDemoMode;
-        btnDisconnectNetwork.Enabled = !isSessionActive && !_isDemoMode;
+        // As SetConnectionState leaves them for the current connection.
+        btnConnect.Enabled = !isSessionActive && !_isDemoMode && _connectionKind == ConnectionKind.None && cmbPorts.Enabled;
+        btnConnectNetwork.Enabled = !isSessionActive && !_isDemoMode && _connectionKind == ConnectionKind.None && cmbNetworkDevices.Enabled;
+        btnDisconnect.Enabled = !isSessionActive && !_isDemoMode && _connectionKind == ConnectionKind.Com;
+        btnDisconnectNetwork.Enabled = !isSessionActive && !_isDemoMode && _connectionKind == ConnectionKind.Network;
         btnDemo.Enabled = !isSessionActive;
         btnExitDemo.Enabled = !isSessionActive;
     }
@@ -2004,6 +2014,8 @@ public partial class MainForm : Form
         catch (Exception ex)
         {
             LogToTerminal("Send error: " + ex.Message);
+            // The caller's sequence (reset, reboot, reload) stops here; RunTerminalActionAsync reports it.
+            throw;
         }
     }
 

@@ -66,6 +66,21 @@ public class NetworkTests
         Assert.Null(await Forms.CallAsync(form, "ProbeNetworkDeviceAsync", IPAddress.Loopback, CancellationToken.None));
         other.Stop();
 
+        var leadingBreak = FakeDevice("\nMAC : F0:2A:2B:00:00:02\r\nModbus Slave ID: 2\r\nClimateSync name: Attic\r\n");
+        Assert.Equal("M2 Attic 127.0.0.1 F0:2A:2B:00:00:02", (await ProbeAsync(form)).ToString());
+        leadingBreak.Stop();
+
+        // A host that resets the connection before the handshake is written is no device, and no scan error.
+        var resetting = new TcpListener(IPAddress.Loopback, 0);
+        resetting.Start();
+        using var reset = new TcpClient();
+        reset.Connect(IPAddress.Loopback, ((IPEndPoint)resetting.LocalEndpoint).Port);
+        using (var accepted = resetting.AcceptTcpClient())
+            accepted.LingerState = new LingerOption(true, 0);
+        await Task.Delay(300);
+        Assert.Null(await Forms.CallAsync(form, "TryHandshakeAsync", reset.GetStream(), CancellationToken.None));
+        resetting.Stop();
+
         var silent = FakeDevice(null);
         var started = DateTime.UtcNow;
         Assert.Null(await Forms.CallAsync(form, "ProbeNetworkDeviceAsync", IPAddress.Loopback, CancellationToken.None));
@@ -115,6 +130,11 @@ public class NetworkTests
         Assert.Equal(21m, ((NumericUpDown)Forms.Editor(zone1, "Setpoint after power reset.")).Value);
         Assert.Equal(3950m, ((NumericUpDown)Forms.Editor(Forms.Tab(tabs, "Zone 8"), "Floor Sensor B-Value")).Value);
         Assert.Contains(UiThread.All(Forms.Tab(tabs, "Common")).OfType<TextBox>(), box => box.Text == "Bench");
+
+        // After an export or import the connection buttons are as the connection leaves them.
+        ((IDisposable)Forms.Call(form, "BeginImportSession")!).Dispose();
+        Assert.Equal(new[] { false, false, false, true },
+            new[] { "btnConnect", "btnDisconnect", "btnConnectNetwork", "btnDisconnectNetwork" }.Select(name => Forms.Find<Button>(form, name).Enabled));
 
         Forms.Call(form, "btnDisconnectNetwork_Click", form, EventArgs.Empty);
 
