@@ -136,7 +136,8 @@ public sealed class DemoClimateSyncClient : IClimateSyncClient
                         break;
                     case "SETPOINT":
                         zone.SetpointCelsius = value;
-                        zone.Status = zone.TemperatureCelsius < zone.SetpointCelsius ? "Heating" : "Cooling";
+                        zone.Status = zone.TemperatureCelsius < zone.SetpointCelsius ? "Heating"
+                            : zone.TemperatureCelsius > zone.SetpointCelsius && zone.HvacMode != "Heat" ? "Cooling" : "Idle";
                         break;
                 }
             }

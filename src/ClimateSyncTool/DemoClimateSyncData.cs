@@ -480,7 +480,8 @@ Common,,Rotary,ClimateSync Network Address,sw.rotary.address,27,Single,,0 (1),0,
                 return;
 
             zone.SetpointCelsius = setpointCelsius;
-            zone.Status = zone.TemperatureCelsius < setpointCelsius ? "Heating" : "Cooling";
+            zone.Status = zone.TemperatureCelsius < setpointCelsius ? "Heating"
+                : zone.TemperatureCelsius > setpointCelsius && zone.HvacMode != "Heat" ? "Cooling" : "Idle";
         }
     }
 

@@ -32,6 +32,10 @@ public class DemoModeTests
         Forms.Call(form, "btnSend_Click", form, EventArgs.Empty);
         await Forms.Until(() => Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 1, 3) == "⏻ OFF",
             "the demo zone command on the Control tab");
+        command.Text = "ST4,18"; // Basement, Heat, room 18.9 °C: above the setpoint, so nothing to do
+        Forms.Call(form, "btnSend_Click", form, EventArgs.Empty);
+        await Forms.Until(() => Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 4, 8) == "18 °C", "the demo setpoint");
+        Assert.Equal("⏻ OFF", Forms.Cell(Forms.ControlTable(Forms.Tab(tabs, "Control")), 4, 3));
         command.Text = "RS114";
         Forms.Call(form, "btnSend_Click", form, EventArgs.Empty);
         await Forms.Until(() => log.Text.Contains("RS114 = 1"), "the demo read");
