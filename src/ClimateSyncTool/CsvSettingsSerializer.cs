@@ -24,10 +24,11 @@ public sealed class CsvSettingsSerializer
         await writer.WriteLineAsync(CsvHeader);
         await WriteDeviceInfoRowsAsync(writer, deviceInfo);
 
-        int? lastZone = null;
+        // One name row a zone: switch items run through zones 1 to 8 each.
+        var namedZones = new HashSet<int>();
         foreach (var entry in entries)
         {
-            if (entry.Zone.HasValue && entry.Zone != lastZone)
+            if (entry.Zone.HasValue && namedZones.Add(entry.Zone.Value))
             {
                 await WriteMetadataRowAsync(
                     writer,
@@ -67,7 +68,6 @@ public sealed class CsvSettingsSerializer
                 EscapeCsv(descriptionText)
             };
             await writer.WriteLineAsync(string.Join(",", fields));
-            lastZone = entry.Zone;
         }
     }
 

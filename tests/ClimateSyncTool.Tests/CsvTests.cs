@@ -23,6 +23,7 @@ public class CsvTests
             "Device,,Info,ClimateSync Name,,,,,Showroom,,",
         }, lines.Skip(1).Take(4));
         Assert.Contains("Zone,2,Info,Zone Name,,,,,Bedroom,,", lines);
+        Assert.Equal(8, lines.Count(line => line.Contains(",Zone Name,")));
         Assert.Contains("Common,,Modbus Lines Activation and setup,Line 3 State,c.line3.type,14,Single,,Slave,0,", lines);
         Assert.Contains("Zone,1,Reset State && Lock,Lock / Unlock Zone operation,z.lock,114,Single,,Unlocked,0,Locks local user control.", lines);
         Assert.Contains("Zone,4,Heat Demand Hysteresis,Heat ON Hysteresis,z.hys.on,444,Single,°C,1.0,10,", lines);
