@@ -256,7 +256,9 @@ public sealed partial class UiGenerator
             autoRefreshEnabled = false;
         }
 
-        // Read the ClimateSync module configuration once when the tab is built
+        // Read the ClimateSync module configuration once when the tab is built;
+        // merged on the UI thread, where the refreshes write the same cache.
+        var uiContext = SynchronizationContext.Current;
         _ = Task.Run(async () =>
         {
             var client = _clientGetter();
@@ -267,12 +269,15 @@ public sealed partial class UiGenerator
                 var csValues = await client.ReadAllAsync(cts.Token);
                 if (csValues != null)
                 {
-                    var merged = _cachedAllParams != null
-                        ? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value)
-                        : new Dictionary<int, int>();
-                    foreach (var kv in csValues)
-                        merged[kv.Key] = kv.Value;
-                    _cachedAllParams = merged;
+                    uiContext.Post(_ =>
+                    {
+                        var merged = _cachedAllParams != null
+                            ? _cachedAllParams.ToDictionary(pair => pair.Key, pair => pair.Value)
+                            : new Dictionary<int, int>();
+                        foreach (var kv in csValues)
+                            merged[kv.Key] = kv.Value;
+                        _cachedAllParams = merged;
+                    }, null);
                 }
             }
             catch { }

@@ -434,9 +434,10 @@ namespace ClimateSyncTool
                         rb.DisplayToUi = value => value;
                     }
 
-                    decimal displayMin = rb.MinCelsius ?? nud.Minimum;
-                    decimal displayMax = rb.MaxCelsius ?? nud.Maximum;
-                    decimal displayStep = rb.StepCelsius ?? nud.Increment;
+                    // Without a setting's own limits, keep the editor's first (°C) ones, not those of the last unit.
+                    decimal displayMin = rb.MinCelsius ??= nud.Minimum;
+                    decimal displayMax = rb.MaxCelsius ??= nud.Maximum;
+                    decimal displayStep = rb.StepCelsius ??= nud.Increment;
                     int dp = rb.BaseDecimalPlaces;
 
                     if (_useFahrenheit)

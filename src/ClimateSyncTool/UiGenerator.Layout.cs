@@ -125,7 +125,8 @@ public sealed partial class UiGenerator
     {
         Control? parent = control.Parent;
         // Walk up to find the panel that owns scrolling. sections are direct children of that panel.
-        while (parent != null && parent is not Panel)
+        // Table and flow layout panels are Panels too, but they do not scroll.
+        while (parent != null && parent is not Panel { AutoScroll: true })
         {
             parent = parent.Parent;
         }

@@ -27,9 +27,9 @@ public sealed partial class UiGenerator
         public Label StatusLabel { get; init; } = null!;
         public bool IsTemperature { get; init; }
         public bool IsTemperatureDelta { get; init; }
-        public decimal? MinCelsius { get; init; }
-        public decimal? MaxCelsius { get; init; }
-        public decimal? StepCelsius { get; init; }
+        public decimal? MinCelsius { get; set; }
+        public decimal? MaxCelsius { get; set; }
+        public decimal? StepCelsius { get; set; }
         public int BaseDecimalPlaces { get; init; } = 0;
         public IReadOnlyList<EnumOption>? BaseOptions { get; init; } = null;
         public Func<decimal, decimal> UiToDisplay { get; set; } = value => value;

@@ -218,12 +218,13 @@ public sealed partial class UiGenerator
         _suppressNameTextEvents = true;
         try
         {
-            if (_climateSyncNameTextBox != null)
+            // A box whose edit still waits for its debounce keeps the user's text.
+            if (_climateSyncNameTextBox != null && !HasPendingNameEdit(_climateSyncNameTextBox))
             {
                 _climateSyncNameTextBox.Text = ClimateSyncNameDisplay;
             }
 
-            foreach (var kvp in _zoneNameTextBoxes)
+            foreach (var kvp in _zoneNameTextBoxes.Where(pair => !HasPendingNameEdit(pair.Value)))
             {
                 var name = _zoneNames.TryGetValue(kvp.Key, out var zoneName)
                     ? NormalizeDisplayName(zoneName)
@@ -251,6 +252,9 @@ public sealed partial class UiGenerator
             _suppressNameTextEvents = false;
         }
     }
+
+    private bool HasPendingNameEdit(TextBox textBox) =>
+        _nameDebounceTimers.TryGetValue(textBox, out var timer) && timer.Enabled;
 
     private void SetNameStatusLabel(Label? label, string text, Color color)
     {

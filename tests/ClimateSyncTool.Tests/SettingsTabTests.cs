@@ -15,7 +15,10 @@ public class SettingsTabTests
 
         var lockCombo = (ComboBox)Forms.Editor(zone1, "Lock / Unlock Zone operation");
         Assert.Equal(0, lockCombo.SelectedValue);
+        var root = (Panel)zone1.Controls[0];
+        root.AutoScrollMinSize = System.Drawing.Size.Empty; // stale: a combo's new width sets the tab's scroll width again
         lockCombo.SelectedValue = 1;
+        Assert.True(root.AutoScrollMinSize.Width > 0);
         ((NumericUpDown)Forms.Editor(zone1, "Room Sensor B-Value")).Value = 4100;
         await Forms.Until(async () => await ui.Client.ReadSingleAsync(114) == 1, "WS114,1");
         await Forms.Until(async () => await ui.Client.ReadDoubleAsync(120) == 4100, "WD120,4100");
@@ -23,8 +26,13 @@ public class SettingsTabTests
         Assert.Contains(ui.Device.Log, line => line.Contains("> WD120,4100"));
         Assert.Equal("OK", Forms.RowCell(zone1, "Lock / Unlock Zone operation", 3).Text);
 
+        // The common name is typed while zone 1's name awaits its reply (3 s): its reply leaves the typed text.
         NameBox(zone1).Text = "Hall";
+        await Forms.Until(() => !NameBox(zone1).Enabled, "the zone name to be sent");
+        await Task.Delay(2300);
         NameBox(common).Text = "Shed";
+        await Forms.Until(() => NameBox(zone1).Enabled, "the zone name's reply");
+        Assert.Equal("Shed", NameBox(common).Text);
         await Forms.Until(async () =>
         {
             var names = await ui.Client.RequestLinesAsync("NAMEL", 9, TimeSpan.FromSeconds(3));
