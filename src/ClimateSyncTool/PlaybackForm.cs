@@ -44,7 +44,7 @@ public partial class PlaybackForm : Form
         cmbSpeed.Items.AddRange(new object[] { "0.5x", "1x", "2x", "5x", "10x" });
         cmbSpeed.SelectedIndex = 1; // 1x
 
-        _playTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        _playTimer = new System.Windows.Forms.Timer(components!) { Interval = 1000 }; // disposed with the form
         _playTimer.Tick += (_, __) => AdvancePlayback();
 
         // Event wiring

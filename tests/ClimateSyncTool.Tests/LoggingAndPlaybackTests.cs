@@ -84,6 +84,13 @@ public class LoggingAndPlaybackTests
         Forms.Click(UiThread.All(form).OfType<Button>().Single(b => b.Text == "Next"));
         Assert.Equal("21.0 °C", Forms.Cell(rows, 1, 6));
         Assert.Equal("On", Forms.Cell(rows, 1, 1));
+
+        // Closing the form while it plays stops the playback timer.
+        Forms.Click(UiThread.All(form).OfType<Button>().Single(b => b.Text == "Play"));
+        var timer = (System.Windows.Forms.Timer)typeof(PlaybackForm).GetField("_playTimer", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+        Assert.True(timer.Enabled);
+        form.Dispose();
+        Assert.False(timer.Enabled);
         Directory.Delete(folder, true);
         await Task.CompletedTask;
     });
