@@ -1,3 +1,6 @@
+using System.Net.Sockets;
+using System.Reflection;
+
 namespace ClimateSyncTool.Tests;
 
 public class TcpSessionTests
@@ -39,5 +42,10 @@ public class TcpSessionTests
         await rebootedClient.SendCommandAsync("b");
         Assert.Same(lost.Task, await Task.WhenAny(lost.Task, Task.Delay(5000)));
         Assert.False(rebooted.IsOpen);
+
+        // Closing after the remote end closed still releases the connection.
+        rebooted.Close();
+        var stream = (NetworkStream)typeof(TcpSession).GetField("_stream", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(rebooted)!;
+        Assert.False(stream.CanRead);
     }
 }

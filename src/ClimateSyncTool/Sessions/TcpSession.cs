@@ -61,7 +61,8 @@ namespace ClimateSyncTool
 
         public void Close()
         {
-            if (!_isOpen) return;
+            // Released even when the read loop has already ended (remote close); reported once.
+            var wasOpen = _isOpen;
 
             // Not open before the read loop ends, so that its finally does not report a lost connection too.
             _isOpen = false;
@@ -69,7 +70,7 @@ namespace ClimateSyncTool
             try { _stream?.Close(); } catch { }
             try { _client.Close(); } catch { }
 
-            Status?.Invoke("Disconnected.");
+            if (wasOpen) Status?.Invoke("Disconnected.");
         }
 
         public void SendCommand(string cmd)
