@@ -135,9 +135,7 @@ public sealed class DemoClimateSyncClient : IClimateSyncClient
                         zone.FanMode = MapFan(value);
                         break;
                     case "SETPOINT":
-                        zone.SetpointCelsius = value;
-                        zone.Status = zone.TemperatureCelsius < zone.SetpointCelsius ? "Heating"
-                            : zone.TemperatureCelsius > zone.SetpointCelsius && zone.HvacMode != "Heat" ? "Cooling" : "Idle";
+                        _data.UpdateZoneSetpoint(zoneId, value);
                         break;
                 }
             }
